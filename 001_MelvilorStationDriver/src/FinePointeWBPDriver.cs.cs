@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.ComponentModel;
 
-using WindowsDevice = Melvilor.Station.WinUSB.WindowsDevice;
+using WindowsDevice = Melvilor.Station.Driver.WindowsDevice;
 
 namespace Melvilor.Station.Driver
 {

@@ -38,9 +38,8 @@ namespace WFlash
             // hardware fields and record address ranges.
             using (StreamWriter log = File.CreateText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "FirmwareFiles.txt")))
             {
-                // Images are looked for beside the running module, while the log is written beside
-                // Application.ExecutablePath.
-                string[] names = Directory.GetFileSystemEntries(Path.GetDirectoryName(Process.GetCurrentProcess().Modules[0].FileName), "*.S19");
+                // Images are looked for beside Application.ExecutablePath, where the log is written.
+                string[] names = Directory.GetFileSystemEntries(Path.GetDirectoryName(Application.ExecutablePath), "*.S19");
                 for (int i = 0; i < names.Length; i++)
                 {
                     try
