@@ -14,6 +14,7 @@
  *   pipe <alt> <endpoint> <type> <max packet>  a pipe of an alternate setting
  *   packet <alt> <bytes...>                    the next packet of that setting's IN pipe;
  *                                              SS stands for the last sync id sent (OUT 4099)
+ *                                              when the driver collects the packet
  *
  * A control OUT keeps its data (or, with none, its value) for the IN of the same code with the
  * direction bit set and the same value and index; a write with bRequest 7 is what the read with
@@ -58,6 +59,11 @@ typedef struct Device {
 
 typedef struct { int count; Device **devices; } DeviceSet;
 
+/* A read completes at once, but its sync bytes take the sync id sent by the time it is collected. */
+typedef struct { OVERLAPPED *overlapped; Device *dev; Data *packet; uint8_t *buffer; } Pending;
+
+static Pending reads[1024];
+static int readCount;
 static Device **devices;
 static int deviceCount;
 static char *loadedFile;
@@ -393,7 +399,12 @@ EXPORT BOOL WinUsb_ReadPipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32_
 	n = (uint32_t)p->length < length ? p->length : (int)length;
 	for (i = 0; i < n; i++) buffer[i] = p->sync[i] ? (uint8_t)dev->sync : p->bytes[i];
 	if (transferred) *transferred = n;
-	if (overlapped) { overlapped->Internal = 0; overlapped->InternalHigh = n; }
+	if (overlapped) {
+		Pending read = { overlapped, dev, p, buffer };
+		overlapped->Internal = 0;
+		overlapped->InternalHigh = n;
+		reads[readCount++ % 1024] = read;
+	}
 	return 1;
 }
 
@@ -408,6 +419,13 @@ EXPORT BOOL WinUsb_WritePipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32
 EXPORT BOOL WinUsb_GetOverlappedResult(void *handle, OVERLAPPED *overlapped, uint32_t *transferred, BOOL wait)
 {
 	if (overlapped->Internal == STATUS_PENDING) { *transferred = 0; fail(ERROR_IO_INCOMPLETE); return 0; }
+	int i, j;
 	*transferred = (uint32_t)overlapped->InternalHigh;
+	for (i = 0; i < 1024; i++)
+		if (reads[i].overlapped == overlapped) {
+			for (j = 0; j < (int)*transferred; j++)
+				if (reads[i].packet->sync[j]) reads[i].buffer[j] = (uint8_t)reads[i].dev->sync;
+			reads[i].overlapped = NULL;
+		}
 	return 1;
 }
