@@ -11,8 +11,14 @@ namespace Melvilor.Tests
     /// </summary>
     static class Images
     {
+        /// <summary>
+        /// S1 or S2 lines of at most 32 data bytes each.
+        /// </summary>
         public static string Record(uint address, params byte[] data)
         {
+            if (data.Length > 32)
+                return Record(address, data.Take(32).ToArray()) + "\n" + Record(address + 32, data.Skip(32).ToArray());
+
             List<byte> body = new List<byte>();
             string type = address > 0xFFFF ? "S2" : "S1";
             body.Add((byte)(data.Length + (address > 0xFFFF ? 4 : 3)));
