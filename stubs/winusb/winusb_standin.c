@@ -4,7 +4,8 @@
  * Windows code run unchanged under Mono, where none of these exist.
  *
  * The devices come from the plain text file named by WINUSB_STANDIN_DEVICES (none without it).
- * Each line is a keyword and its fields; numbers and bytes are hex, '#' starts a comment:
+ * Each line is a keyword and its fields; numbers and bytes are hex, '#' starts a comment, and
+ * among bytes f:<number> stands for a little-endian float and <n>*<byte> for a run of n bytes:
  *
  *   device <instance id> <interface path>      starts a device
  *   speed <n>                                  WinUsb_QueryDeviceInformation's DEVICE_SPEED (3)
@@ -24,6 +25,7 @@
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <errno.h>
+#include <locale.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -81,15 +83,38 @@ static Data *add(Data **list, int code, int value, int index)
 	return d;
 }
 
+static void put(Data *d, uint8_t byte, int sync)
+{
+	d->bytes = realloc(d->bytes, d->length + 1);
+	d->sync = realloc(d->sync, sizeof(int) * (d->length + 1));
+	d->sync[d->length] = sync;
+	d->bytes[d->length++] = byte;
+}
+
+/* Bytes in hex; SS is the sync byte, f:<number> a little-endian float and <n>*<byte> a run. */
 static void hexBytes(Data *d, char *text)
 {
 	char *token;
-	d->bytes = malloc(strlen(text) / 2 + 1);
-	d->sync = calloc(strlen(text) / 2 + 1, sizeof(int));
+	int i, n;
 	for (token = strtok(text, " \t\r\n"); token && *token != '#'; token = strtok(NULL, " \t\r\n")) {
-		d->sync[d->length] = strcmp(token, "SS") == 0;
-		d->bytes[d->length++] = (uint8_t)strtoul(token, NULL, 16);
+		if (strcmp(token, "SS") == 0) {
+			put(d, 0, 1);
+		} else if (strncmp(token, "f:", 2) == 0) {
+			static locale_t c;
+			float f;
+			if (!c) c = newlocale(LC_NUMERIC_MASK, "C", (locale_t)0);
+			f = strtof_l(token + 2, NULL, c);
+			uint8_t raw[4];
+			memcpy(raw, &f, 4);
+			for (i = 0; i < 4; i++) put(d, raw[i], 0);
+		} else if (strchr(token, '*')) {
+			n = atoi(token);
+			for (i = 0; i < n; i++) put(d, (uint8_t)strtoul(strchr(token, '*') + 1, NULL, 16), 0);
+		} else {
+			put(d, (uint8_t)strtoul(token, NULL, 16), 0);
+		}
 	}
+	if (!d->bytes) put(d, 0, 0), d->length = 0;
 }
 
 /* Reads the devices file again whenever WINUSB_STANDIN_DEVICES names another one. */
