@@ -31,6 +31,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
 #define ERROR_GEN_FAILURE 31
@@ -316,6 +317,8 @@ EXPORT BOOL WinUsb_SetCurrentAlternateSetting(void *handle, uint8_t alt)
 	Device *dev = device(handle);
 	if (!dev) { fail(ERROR_GEN_FAILURE); return 0; }
 	if (alt != 0 && !pipeAt(dev, alt, 0)) { fail(ERROR_GEN_FAILURE); return 0; }
+	/* Switching takes the device a while: a driver's stream starts in a later millisecond. */
+	if (alt != 0) usleep(20000);
 	dev->alt = alt;
 	dev->cursor[alt] = 0;
 	return 1;
