@@ -15,7 +15,8 @@
  *   pipe <alt> <endpoint> <type> <max packet>  a pipe of an alternate setting
  *   packet <alt> <bytes...>                    the next packet of that setting's IN pipe;
  *                                              SS stands for the last sync id sent (OUT 4099)
- *                                              when the driver collects the packet
+ *                                              when the driver collects the packet, SH for it
+ *                                              in the high nibble
  *
  * A control OUT keeps its data (or, with none, its value) for the IN of the same code with the
  * direction bit set and the same value and index; a write with bRequest 7 is what the read with
@@ -92,14 +93,15 @@ static void put(Data *d, uint8_t byte, int sync)
 	d->bytes[d->length++] = byte;
 }
 
-/* Bytes in hex; SS is the sync byte, f:<number> a little-endian float and <n>*<byte> a run. */
+/* Bytes in hex; SS is the sync byte (SH it in the high nibble), f:<number> a little-endian float
+ * and <n>*<byte> a run. The sync flag keeps the shift plus one. */
 static void hexBytes(Data *d, char *text)
 {
 	char *token;
 	int i, n;
 	for (token = strtok(text, " \t\r\n"); token && *token != '#'; token = strtok(NULL, " \t\r\n")) {
-		if (strcmp(token, "SS") == 0) {
-			put(d, 0, 1);
+		if (strcmp(token, "SS") == 0 || strcmp(token, "SH") == 0) {
+			put(d, 0, token[1] == 'S' ? 1 : 5);
 		} else if (strncmp(token, "f:", 2) == 0) {
 			static locale_t c;
 			float f;
@@ -403,7 +405,7 @@ EXPORT BOOL WinUsb_ControlTransfer(void *handle, SETUP_PACKET setup, uint8_t *bu
 
 	*transferred = (uint32_t)d->length < setup.Length ? (uint32_t)d->length : setup.Length;
 	if (*transferred > length) *transferred = length;
-	for (i = 0; i < (int)*transferred; i++) buffer[i] = d->sync && d->sync[i] ? (uint8_t)dev->sync : d->bytes[i];
+	for (i = 0; i < (int)*transferred; i++) buffer[i] = d->sync && d->sync[i] ? (uint8_t)(dev->sync << (d->sync[i] - 1)) : d->bytes[i];
 	return 1;
 }
 
@@ -425,7 +427,7 @@ EXPORT BOOL WinUsb_ReadPipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32_
 
 	dev->cursor[dev->alt]++;
 	n = (uint32_t)p->length < length ? p->length : (int)length;
-	for (i = 0; i < n; i++) buffer[i] = p->sync[i] ? (uint8_t)dev->sync : p->bytes[i];
+	for (i = 0; i < n; i++) buffer[i] = p->sync[i] ? (uint8_t)(dev->sync << (p->sync[i] - 1)) : p->bytes[i];
 	if (transferred) *transferred = n;
 	if (overlapped) {
 		Pending read = { overlapped, dev, p, buffer };
@@ -452,7 +454,8 @@ EXPORT BOOL WinUsb_GetOverlappedResult(void *handle, OVERLAPPED *overlapped, uin
 	for (i = 0; i < 1024; i++)
 		if (reads[i].overlapped == overlapped) {
 			for (j = 0; j < (int)*transferred; j++)
-				if (reads[i].packet->sync[j]) reads[i].buffer[j] = (uint8_t)reads[i].dev->sync;
+				if (reads[i].packet->sync[j])
+					reads[i].buffer[j] = (uint8_t)(reads[i].dev->sync << (reads[i].packet->sync[j] - 1));
 			reads[i].overlapped = NULL;
 		}
 	return 1;
