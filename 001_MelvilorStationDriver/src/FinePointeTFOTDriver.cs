@@ -935,8 +935,7 @@ namespace Melvilor.Station.Driver
             }
 
             /// <summary>
-            /// The calibration date and standard impedance are not copied and stay zero. The
-            /// NasalBiasFlow voltage limits and quantum are left unset as well.
+            /// The calibration date is not copied and stays zero.
             /// </summary>
             public static SignalCalibrationDescriptor FromSiteCalibration(SiteCalibration site)
             {
@@ -965,26 +964,29 @@ namespace Melvilor.Station.Driver
                 descriptor.NasalBiasFlow.Sample1DeltaVoltage = site.NasalBiasFlow.Samples[0].DeltaVoltage;
                 descriptor.NasalBiasFlow.Sample2Flow = site.NasalBiasFlow.Samples[1].Flow;
                 descriptor.NasalBiasFlow.Sample2DeltaVoltage = site.NasalBiasFlow.Samples[1].DeltaVoltage;
+                descriptor.NasalBiasFlow.maxVoltage = site.NasalBiasFlow.MaximumVoltage;
+                descriptor.NasalBiasFlow.minVoltage = site.NasalBiasFlow.MinimumVoltage;
+                descriptor.NasalBiasFlow.QuantumVoltage = site.NasalBiasFlow.QuantumVoltage;
 
                 descriptor.ReservoirPressure.Unit0 = site.ReservoirPressure.Samples[0].Unit;
                 descriptor.ReservoirPressure.Voltage0 = site.ReservoirPressure.Samples[0].Voltage;
                 descriptor.ReservoirPressure.Unit1 = site.ReservoirPressure.Samples[1].Unit;
                 descriptor.ReservoirPressure.Voltage1 = site.ReservoirPressure.Samples[1].Voltage;
 
+                descriptor.StandardImpedance = site.StandardImpedance;
+
                 return descriptor;
             }
 
             public bool Write(FinePointeTFOTDriver device , UInt16 site)
             {
-                // This accepts site 2, even though the device has only two sites.
-                if (site > 0x02)
+                if (site >= MaximumSites)
                 {
                     throw new Exception("Unexpected site index.");
                 }
 
-                // The size is recomputed from the packed struct, which is 110 bytes. ToBinaryArray
-                // omits maxVoltage and minVoltage, however, so it sends 102 bytes while the header
-                // says 110.
+                // The size is recomputed from the packed struct, which is 110 bytes, the length
+                // ToBinaryArray writes.
                 size = Convert.ToByte(Marshal.SizeOf(this));
                 descriptorType = (byte)tSignalCalibratorDescriptorType.ChamberCalibration;
 
@@ -1092,6 +1094,8 @@ namespace Melvilor.Station.Driver
                 data.AddRange(BitConverter.GetBytes(NasalBiasFlow.Sample1Flow));
                 data.AddRange(BitConverter.GetBytes(NasalBiasFlow.Sample2DeltaVoltage));
                 data.AddRange(BitConverter.GetBytes(NasalBiasFlow.Sample2Flow));
+                data.AddRange(BitConverter.GetBytes(NasalBiasFlow.maxVoltage));
+                data.AddRange(BitConverter.GetBytes(NasalBiasFlow.minVoltage));
                 data.AddRange(BitConverter.GetBytes(NasalBiasFlow.QuantumVoltage));
                 data.AddRange(BitConverter.GetBytes(ReservoirPressure.Voltage0));
                 data.AddRange(BitConverter.GetBytes(ReservoirPressure.Unit0));

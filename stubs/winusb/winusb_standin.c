@@ -16,7 +16,9 @@
  *   packet <alt> <bytes...>                    the next packet of that setting's IN pipe;
  *                                              SS stands for the last sync id sent (OUT 4099)
  *                                              when the driver collects the packet, SH for it
- *                                              in the high nibble
+ *                                              in the high nibble; after packet <alt>, @<ms>
+ *                                              holds the packet back until that long after the
+ *                                              setting was selected (reads complete empty)
  *
  * A control OUT keeps its data (or, with none, its value) for the IN of the same code with the
  * direction bit set and the same value and index; a write with bRequest 7 is what the read with
@@ -32,6 +34,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <time.h>
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
@@ -53,11 +56,12 @@ typedef struct { int32_t cbSize; GUID ClassGuid; int32_t Flags; intptr_t Reserve
 typedef struct { int32_t cbSize; GUID ClassGuid; int32_t DevInst; intptr_t Reserved; } DEVINFO_DATA;
 typedef struct { int32_t PipeType; uint8_t PipeId; uint16_t MaximumPacketSize; uint8_t Interval; } PIPE_INFORMATION;
 
-typedef struct Data { int code, value, index, length; uint8_t *bytes; int *sync; struct Data *next; } Data;
+typedef struct Data { int code, value, index, length, delay; uint8_t *bytes; int *sync; struct Data *next; } Data;
 
 typedef struct Device {
 	char *instance, *path;
 	int speed, alt, sync, cursor[256];
+	struct timespec selected;
 	Data *descriptors, *replies, *kept, *packets, *pipes;
 } Device;
 
@@ -163,7 +167,9 @@ static void load(void)
 		} else if (sscanf(line, "pipe %x %x %x %x", &x, &y, &z, &w) == 4) {
 			add(&dev->pipes, x, y, z)->length = w;
 		} else if (sscanf(line, "packet %x %n", &x, &n) == 1) {
-			hexBytes(add(&dev->packets, x, 0, 0), line + n);
+			Data *d = add(&dev->packets, x, 0, 0);
+			if (sscanf(line + n, "@%d %n", &d->delay, &y) == 1) n += y;
+			hexBytes(d, line + n);
 		}
 	}
 	fclose(f);
@@ -306,6 +312,14 @@ EXPORT BOOL WinUsb_GetAssociatedInterface(void *handle, uint8_t index, void **as
 	return 1;
 }
 
+/* Milliseconds since the device's alternate setting was selected. */
+static long elapsed(Device *dev)
+{
+	struct timespec now;
+	clock_gettime(CLOCK_MONOTONIC, &now);
+	return (now.tv_sec - dev->selected.tv_sec) * 1000 + (now.tv_nsec - dev->selected.tv_nsec) / 1000000;
+}
+
 static Data *pipeAt(Device *dev, int alt, int index)
 {
 	Data *p;
@@ -319,10 +333,11 @@ EXPORT BOOL WinUsb_SetCurrentAlternateSetting(void *handle, uint8_t alt)
 	Device *dev = device(handle);
 	if (!dev) { fail(ERROR_GEN_FAILURE); return 0; }
 	if (alt != 0 && !pipeAt(dev, alt, 0)) { fail(ERROR_GEN_FAILURE); return 0; }
-	/* Switching takes the device a while: a driver's stream starts in a later millisecond. */
-	if (alt != 0) usleep(20000);
 	dev->alt = alt;
 	dev->cursor[alt] = 0;
+	clock_gettime(CLOCK_MONOTONIC, &dev->selected);
+	/* Switching takes the device a while: a driver's stream starts in a later millisecond. */
+	while (alt != 0 && elapsed(dev) < 20) usleep(1000);
 	return 1;
 }
 
@@ -409,6 +424,17 @@ EXPORT BOOL WinUsb_ControlTransfer(void *handle, SETUP_PACKET setup, uint8_t *bu
 	return 1;
 }
 
+/* What a read gets while the next packet waits for its time: nothing, at once. */
+static Data empty;
+
+/* A new read on an OVERLAPPED replaces whatever was read into it before. */
+static void forget(OVERLAPPED *overlapped)
+{
+	int i;
+	for (i = 0; i < 1024; i++)
+		if (reads[i].overlapped == overlapped) reads[i].overlapped = NULL;
+}
+
 EXPORT BOOL WinUsb_ReadPipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32_t length, uint32_t *transferred, OVERLAPPED *overlapped)
 {
 	Device *dev = device(handle);
@@ -416,6 +442,7 @@ EXPORT BOOL WinUsb_ReadPipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32_
 	int skip, i, n;
 
 	if (!dev) { fail(ERROR_GEN_FAILURE); return 0; }
+	if (overlapped) forget(overlapped);
 	for (p = dev->packets, skip = dev->cursor[dev->alt]; p; p = p->next)
 		if (p->code == dev->alt && skip-- == 0) break;
 	if (!p) {
@@ -425,7 +452,8 @@ EXPORT BOOL WinUsb_ReadPipe(void *handle, uint8_t pipe, uint8_t *buffer, uint32_
 		return 0;
 	}
 
-	dev->cursor[dev->alt]++;
+	if (p->delay && elapsed(dev) < p->delay) p = &empty;
+	if (p != &empty) dev->cursor[dev->alt]++;
 	n = (uint32_t)p->length < length ? p->length : (int)length;
 	for (i = 0; i < n; i++) buffer[i] = p->sync[i] ? (uint8_t)(dev->sync << (p->sync[i] - 1)) : p->bytes[i];
 	if (transferred) *transferred = n;
