@@ -398,7 +398,7 @@ EXPORT BOOL WinUsb_ControlTransfer(void *handle, SETUP_PACKET setup, uint8_t *bu
 
 	if (!(setup.RequestType & 0x80)) {
 		if (code == 0x4099) dev->sync = setup.Value;
-		d = add(&dev->kept, setup.Request == 7 ? 6 : code | 0x8000, setup.Value, setup.Index);
+		d = add(&dev->kept, code | 0x8000, setup.Value, setup.Index);
 		if (setup.Length) {
 			d->length = setup.Length;
 			d->bytes = malloc(setup.Length);
@@ -412,8 +412,8 @@ EXPORT BOOL WinUsb_ControlTransfer(void *handle, SETUP_PACKET setup, uint8_t *bu
 		return 1;
 	}
 
-	if (setup.Request == 6) d = find(dev->kept, 6, setup.Value, setup.Index);
-	if (!d) d = find(dev->kept, code, setup.Value, setup.Index);
+	d = find(dev->kept, code, setup.Value, setup.Index);
+	if (!d && setup.Request == 6) d = find(dev->kept, (code & 0xFF00) | 7, setup.Value, setup.Index);
 	if (!d) d = find(dev->replies, code, setup.Value, setup.Index);
 	if (!d && setup.Request == 6) d = find(dev->descriptors, 0, setup.Value, 0);
 	if (!d) { fail(ERROR_GEN_FAILURE); return 0; }
