@@ -508,7 +508,7 @@ namespace Melvilor.Station.Driver
 					// The top three bits choose the record type. Values 0x20 to 0x7F are Flow
 					// records (0x20 to 0x3F for bank 0, 0x40 to 0x5F for bank 4, 0x60 to 0x7F for
 					// bank 8). The small type codes 0 to 8 never match this test.
-					return (firstByte & 0xE0) == 0x20;
+					return firstByte >= 0x20 && firstByte <= 0x7F;
 				}
 
 				#endregion Methods 
@@ -1913,8 +1913,7 @@ namespace Melvilor.Station.Driver
 			RegulatorMode mode;
 			switch (regData[6]) {
 			case 0x01: mode = RegulatorMode.Off; break;
-			// Code 0x02 is written for Idle but read back as Off, so Idle does not round-trip.
-			case 0x02: mode = RegulatorMode.Off; break;
+			case 0x02: mode = RegulatorMode.Idle; break;
 			case 0x03: mode = RegulatorMode.Full; break;
 			case 0x04: mode = RegulatorMode.Reservoirs; break;
 			default: mode = RegulatorMode.Unknown; break;

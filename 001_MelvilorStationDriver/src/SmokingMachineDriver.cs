@@ -408,6 +408,19 @@ namespace Melvilor.Station.Driver
 			}
 
 
+			public class SynchronizeItem : StreamMessage
+			{
+				private DateTime time;
+
+				public SynchronizeItem(DateTime time)
+				{
+					this.time = time;
+				}
+
+				public DateTime Time		{ get { return time; } }
+			}
+
+
 			public class SequenceError : StreamMessage
 			{
 
@@ -981,6 +994,11 @@ namespace Melvilor.Station.Driver
 		/// <param name="syncId"></param>
 		void TestSynchronize(byte syncId)
 		{
+			if (0 != currentSyncID && syncId == currentSyncID)
+			{
+				currentSyncID = 0;
+				messageQueue.Add(new StreamMessage.SynchronizeItem(timeSent));
+			}
 		}
 
 
