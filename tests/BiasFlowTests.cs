@@ -6,21 +6,9 @@ using Message = Melvilor.Station.Driver.BiasFlow2Driver.StreamMessage;
 
 namespace Melvilor.Tests
 {
-    public class BiasFlow2DriverTests : IDisposable
+    public class BiasFlow2DriverTests : DriverTests<BiasFlow2Driver>
     {
-        readonly BiasFlow2Driver device;
-
-        public BiasFlow2DriverTests()
-        {
-            StandIn.Use("biasflow.txt");
-            device = StandIn.Device<BiasFlow2Driver>("AB000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public BiasFlow2DriverTests() : base("biasflow.txt", "AB000001") { }
 
         [Fact]
         public void CalibratorPropertiesAreReadAndWrittenBack()

@@ -9,31 +9,9 @@ namespace Melvilor.Tests
     /// <summary>
     /// The shared NAM driver's jobs, run through both instruments (see nam.txt).
     /// </summary>
-    public abstract class FinePointeNAMDriverTests : IDisposable
+    public abstract class FinePointeNAMDriverTests<T> : DriverTests<T> where T : FinePointeNAMDriver
     {
-        protected readonly FinePointeNAMDriver device;
-
-        protected FinePointeNAMDriverTests(FinePointeNAMDriver device)
-        {
-            this.device = device;
-            Assert.True(device.Open());
-        }
-
-        protected static T Connect<T>(string serialNumber) where T : WindowsDevice
-        {
-            StandIn.Use("nam.txt");
-            return StandIn.Device<T>(serialNumber);
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        protected FinePointeNAMDriverTests(string serialNumber) : base("nam.txt", serialNumber) { }
 
         [Fact]
         public void TheSiteDisplayAndPlayButtonAreSet()
@@ -229,9 +207,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class FinePointeNAM2DriverTests : FinePointeNAMDriverTests
+    public class FinePointeNAM2DriverTests : FinePointeNAMDriverTests<FinePointeNAM2Driver>
     {
-        public FinePointeNAM2DriverTests() : base(Connect<FinePointeNAM2Driver>("NA000002")) { }
+        public FinePointeNAM2DriverTests() : base("NA000002") { }
 
         [Fact]
         public void CalibratorPropertiesAndTargetRangeAreReadAndWrittenBack()
@@ -275,9 +253,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class FinePointeNAM4DriverTests : FinePointeNAMDriverTests
+    public class FinePointeNAM4DriverTests : FinePointeNAMDriverTests<FinePointeNAM4Driver>
     {
-        public FinePointeNAM4DriverTests() : base(Connect<FinePointeNAM4Driver>("NA000004")) { }
+        public FinePointeNAM4DriverTests() : base("NA000004") { }
 
         [Fact]
         public void CalibratorPropertiesAndTargetRangeShareOneDescriptor()

@@ -6,26 +6,9 @@ using RC = Melvilor.Station.Driver.FinePointeRCDriver;
 
 namespace Melvilor.Tests
 {
-    public class FinePointeRCDriverTests : IDisposable
+    public class FinePointeRCDriverTests : DriverTests<RC>
     {
-        readonly RC device;
-
-        public FinePointeRCDriverTests()
-        {
-            StandIn.Use("rc.txt");
-            device = StandIn.Device<RC>("RC000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public FinePointeRCDriverTests() : base("rc.txt", "RC000001") { }
 
         static RC.FinePointeRCSignalCalibration Signal(float unit)
         {

@@ -6,26 +6,9 @@ using TFOT = Melvilor.Station.Driver.FinePointeTFOTDriver;
 
 namespace Melvilor.Tests
 {
-    public class FinePointeTFOTDriverTests : IDisposable
+    public class FinePointeTFOTDriverTests : DriverTests<TFOT>
     {
-        readonly TFOT device;
-
-        public FinePointeTFOTDriverTests()
-        {
-            StandIn.Use("tfot.txt");
-            device = StandIn.Device<TFOT>("TF000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public FinePointeTFOTDriverTests() : base("tfot.txt", "TF000001") { }
 
         [Fact]
         public void TheForcingFunctionGoesInBlocksAndComesBackWhole()

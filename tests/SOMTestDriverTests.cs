@@ -6,21 +6,9 @@ using Message = Melvilor.Station.Driver.SOMTestDriver.StreamMessage;
 
 namespace Melvilor.Tests
 {
-    public class SOMTestDriverTests : IDisposable
+    public class SOMTestDriverTests : DriverTests<SOMTestDriver>
     {
-        readonly SOMTestDriver device;
-
-        public SOMTestDriverTests()
-        {
-            StandIn.Use("somtest.txt");
-            device = StandIn.Device<SOMTestDriver>("SO000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public SOMTestDriverTests() : base("somtest.txt", "SO000001") { }
 
         [Fact]
         public void CalibratorPropertiesAreReadAndWrittenBack()

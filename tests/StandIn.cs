@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Melvilor.Station.Driver;
+using Xunit;
 
 namespace Melvilor.Tests
 {
@@ -50,6 +51,34 @@ namespace Melvilor.Tests
                 Thread.Sleep(10);
             }
             return messages;
+        }
+    }
+
+    /// <summary>
+    /// A driver's tests: its device of the devices file, open for each test.
+    /// </summary>
+    public abstract class DriverTests<T> : IDisposable where T : WindowsDevice
+    {
+        protected readonly T device;
+
+        protected DriverTests(string devicesFile, string serialNumber)
+        {
+            StandIn.Use(devicesFile);
+            device = StandIn.Device<T>(serialNumber);
+            Assert.True(device.Open());
+        }
+
+        public void Dispose()
+        {
+            device.Close();
+        }
+
+        /// <summary>
+        /// The control transfers whose request code starts with prefix, as "RRRR VVVV IIII data...".
+        /// </summary>
+        protected static string[] Sent(string prefix)
+        {
+            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
         }
     }
 }

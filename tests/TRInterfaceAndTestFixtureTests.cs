@@ -7,21 +7,9 @@ using Fixture = Melvilor.Station.Driver.TestFixtureDriver;
 
 namespace Melvilor.Tests
 {
-    public class TRInterfaceDriverTests : IDisposable
+    public class TRInterfaceDriverTests : DriverTests<TR>
     {
-        readonly TR device;
-
-        public TRInterfaceDriverTests()
-        {
-            StandIn.Use("tr.txt");
-            device = StandIn.Device<TR>("TR000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public TRInterfaceDriverTests() : base("tr.txt", "TR000001") { }
 
         [Theory]
         [InlineData(TR.ChannelRate.Hz10, TR.ChannelRate.Hz10, TR.ChannelRate.Hz0, 1)]
@@ -94,26 +82,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class TestFixtureDriverTests : IDisposable
+    public class TestFixtureDriverTests : DriverTests<Fixture>
     {
-        readonly Fixture device;
-
-        public TestFixtureDriverTests()
-        {
-            StandIn.Use("testfixture.txt");
-            device = StandIn.Device<Fixture>("TF000004");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public TestFixtureDriverTests() : base("testfixture.txt", "TF000004") { }
 
         [Fact]
         public void StreamsAreSelectedAndTheirRecordsRead()

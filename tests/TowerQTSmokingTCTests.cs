@@ -6,26 +6,9 @@ using Tower = Melvilor.Station.Driver.FinePointeTowerDriver;
 
 namespace Melvilor.Tests
 {
-    public class FinePointeTowerDriverTests : IDisposable
+    public class FinePointeTowerDriverTests : DriverTests<Tower>
     {
-        readonly Tower device;
-
-        public FinePointeTowerDriverTests()
-        {
-            StandIn.Use("tower.txt");
-            device = StandIn.Device<Tower>("TW000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public FinePointeTowerDriverTests() : base("tower.txt", "TW000001") { }
 
         [Fact]
         public void CalibratorVolumeAndVoltageModeAreReadAndSet()
@@ -179,21 +162,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class QTDriverTests : IDisposable
+    public class QTDriverTests : DriverTests<QTDriver>
     {
-        readonly QTDriver device;
-
-        public QTDriverTests()
-        {
-            StandIn.Use("qt.txt");
-            device = StandIn.Device<QTDriver>("QT000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public QTDriverTests() : base("qt.txt", "QT000001") { }
 
         [Fact]
         public void VoltageModeBitsAndNebulizersAreDriven()
@@ -292,26 +263,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class SmokingMachineDriverTests : IDisposable
+    public class SmokingMachineDriverTests : DriverTests<SmokingMachineDriver>
     {
-        readonly SmokingMachineDriver device;
-
-        public SmokingMachineDriverTests()
-        {
-            StandIn.Use("smoking.txt");
-            device = StandIn.Device<SmokingMachineDriver>("SG000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public SmokingMachineDriverTests() : base("smoking.txt", "SG000001") { }
 
         [Fact]
         public void TheSmokingTestBeginsReportsAndEnds()
@@ -380,21 +334,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class TCDriverTests : IDisposable
+    public class TCDriverTests : DriverTests<TCDriver>
     {
-        readonly TCDriver device;
-
-        public TCDriverTests()
-        {
-            StandIn.Use("tc.txt");
-            device = StandIn.Device<TCDriver>("TC000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public TCDriverTests() : base("tc.txt", "TC000001") { }
 
         [Fact]
         public void TheForcingFunctionIsWrittenBackSavedEnabledAndAttenuated()

@@ -7,21 +7,9 @@ using WBP = Melvilor.Station.Driver.FinePointeWBPDriver;
 
 namespace Melvilor.Tests
 {
-    public class FinePointeVentilatorDriverTests : IDisposable
+    public class FinePointeVentilatorDriverTests : DriverTests<FinePointeVentilatorDriver>
     {
-        readonly FinePointeVentilatorDriver device;
-
-        public FinePointeVentilatorDriverTests()
-        {
-            StandIn.Use("ventilator.txt");
-            device = StandIn.Device<FinePointeVentilatorDriver>("VT000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
+        public FinePointeVentilatorDriverTests() : base("ventilator.txt", "VT000001") { }
 
         [Fact]
         public void SettingsAreWrittenAndReadBackAndBadRepliesThrow()
@@ -76,26 +64,9 @@ namespace Melvilor.Tests
         }
     }
 
-    public class FinePointeWBPDriverTests : IDisposable
+    public class FinePointeWBPDriverTests : DriverTests<WBP>
     {
-        readonly WBP device;
-
-        public FinePointeWBPDriverTests()
-        {
-            StandIn.Use("wbp.txt");
-            device = StandIn.Device<WBP>("WB000001");
-            Assert.True(device.Open());
-        }
-
-        public void Dispose()
-        {
-            device.Close();
-        }
-
-        static string[] Sent(string prefix)
-        {
-            return StandIn.Log().Where(l => l.StartsWith("control " + prefix)).Select(l => l.Substring(8)).ToArray();
-        }
+        public FinePointeWBPDriverTests() : base("wbp.txt", "WB000001") { }
 
         [Fact]
         public void StreamsAreSelectedAndTheirRecordsRead()
