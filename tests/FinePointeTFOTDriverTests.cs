@@ -92,14 +92,14 @@ namespace Melvilor.Tests
         }
 
         [Fact]
-        public void CalibratorInformationIsWrittenBackAndVoltageModeReadPerSite()
+        public void CalibratorInformationIsReadAndSentUnpaddedAndVoltageModeReadPerSite()
         {
             float volume, pressure;
-            Assert.False(device.GetSignalCalibratorInformation(out volume, out pressure));
-            Assert.True(device.SetSignalCalibratorInformation(50, 20));
             Assert.True(device.GetSignalCalibratorInformation(out volume, out pressure));
+            Assert.True(device.SetSignalCalibratorInformation(80, 1.5f));
 
-            Assert.Equal(new[] { 50f, 20f }, new[] { volume, pressure });
+            Assert.Equal(new[] { 125f, 2.5f }, new[] { volume, pressure });
+            Assert.Equal(new[] { "4020 0000 0000 0A 20 00 00 A0 42 00 00 C0 3F" }, Sent("4020"));
             Assert.True(device.GetVoltageMode(1));
             Assert.False(device.GetVoltageMode(0));
             Assert.True(device.SetVoltageMode(0, true));

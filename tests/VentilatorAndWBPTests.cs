@@ -188,13 +188,14 @@ namespace Melvilor.Tests
             Assert.Equal(2.5f, device.GetBiasFlowRate(0));
             Assert.True(device.BiasFlowOff(0));
             Assert.True(device.BiasFlowManualOpen(1, 12.5f));
+            Assert.True(device.BiasFlowManualOpen(1, -1));
             Assert.Throws<InvalidOperationException>(() => device.GetBiasFlowCalInfo(out target1, out target2));
             Assert.True(device.SetBiasFlowCalInfo(100, 200));
             device.GetBiasFlowCalInfo(out target1, out target2);
 
             Assert.Equal(new[] { 100f, 200f }, new[] { target1, target2 });
             Assert.Equal(new[] { "4443 0001 0000", "4443 0000 0000" }, Sent("4443"));
-            Assert.Equal(new[] { "4444 007D 0001" }, Sent("4444"));
+            Assert.Equal(new[] { "4444 007D 0001", "4444 FFF6 0001" }, Sent("4444"));
         }
 
         [Fact]

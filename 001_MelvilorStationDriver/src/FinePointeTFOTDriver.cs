@@ -1112,6 +1112,7 @@ namespace Melvilor.Station.Driver
         /// The fields must stay in this order with no padding, because the struct is marshalled
         /// directly to and from the device.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential , Pack = 1)]
         private struct SignalCalibratorInformationDescriptor
         {
             private byte Size;

@@ -835,7 +835,7 @@ namespace Melvilor.Station.Driver
         {
             // Multiply by ten and cast to send fixed-point percent (0-100%)
             var p = (int)(percent * 10);
-            return ControlOut((ushort) Requests.BiasFlowManualOpen, p, (ushort) siteIndex);
+            return ControlOut((ushort) Requests.BiasFlowManualOpen, (ushort) p, (ushort) siteIndex);
         }
 
         public void GetBiasFlowCalInfo(out float target1, out float target2)
