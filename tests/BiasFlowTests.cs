@@ -112,6 +112,9 @@ namespace Melvilor.Tests
             Assert.Contains("control 409A 0000 0001 49 03 02 06 02 04", StandIn.Log());
             Assert.True(device.DiagnosticTestSendData(1, 4));
             Assert.Equal(true, device.DiagnosticTestReturnData(1, 4));
+            Assert.False(device.DiagnosticTestSendData(1, 513));
+            device.Close();
+            Assert.False(device.DiagnosticTestSendData(1, 4));
         }
     }
 

@@ -101,10 +101,11 @@ namespace Melvilor.Tests
         [Fact]
         public void CalibratorStatusCarriesItsErrorString()
         {
-            short status = device.GetCalibratorStatus();
+            short status = device.GetCalibratorStatus().Value;
 
             Assert.Equal((int)RC.FinePointeRCPressureAndFlowCalibratorStatus.Error, status & 0xFF);
             Assert.Equal("Leak detected", device.GetError(status >> 8));
+            Assert.Null(StandIn.Device<RC>("RC000002").GetCalibratorStatus());
         }
 
         [Fact]
@@ -115,9 +116,7 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 5).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 4).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(sent, ((RC.SynchronizeItem)messages[0]).Time);
             RC.Vector vector = (RC.Vector)messages[1];

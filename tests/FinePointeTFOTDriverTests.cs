@@ -72,6 +72,7 @@ namespace Melvilor.Tests
             Assert.Equal(200f, read.ReservoirPressure.Samples[1].Unit);
             Assert.Equal(2500f, read.NasalBiasFlow.Samples[1].Flow);
             Assert.Equal(0.00007629395f, read.NasalBiasFlow.QuantumVoltage);
+            Assert.Equal(-1250, read.NasalBiasFlow.VoltageToFlow(-1.024), 3);
             Assert.Equal(0.25f, read.StandardImpedance);
             Assert.Throws<Exception>(() => device.SetCalibration(calibration, 2));
         }

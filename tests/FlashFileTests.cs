@@ -142,11 +142,13 @@ namespace Melvilor.Tests
             HardwareInformation hardware = new HardwareInformation(6, new Version(0, 1, 0, 0), "BPT0400");
 
             Assert.Equal(hardware, new HardwareInformation(6, null, "BPT0400"));
+            Assert.Equal(hardware.GetHashCode(), new HardwareInformation(6, null, "BPT0400").GetHashCode());
             Assert.NotEqual(hardware, new HardwareInformation(6, new Version(0, 2, 0, 0), "BPT0400"));
             Assert.NotEqual(hardware, new HardwareInformation(6, new Version(0, 1, 0, 0)));
             Assert.NotEqual(hardware, new HardwareInformation(7, new Version(0, 1, 0, 0), "BPT0400"));
             Assert.Equal(new HardwareInformation(new byte[] { 6, 0, 0x34, 0x12 }, 0), new HardwareInformation(6, new Version(1, 2, 3, 4)));
             Assert.Equal(0x1234, HardwareInformation.GetBcdVersion(new Version(1, 2, 3, 4)));
+            Assert.Equal(0x1200, HardwareInformation.GetBcdVersion(new Version(1, 2)));
         }
 
         [Fact]

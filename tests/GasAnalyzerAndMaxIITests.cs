@@ -150,8 +150,8 @@ namespace Melvilor.Tests
             oldCard.StopSampling();
 
             Assert.Contains("control 4007 0000 0000 06 00 E8 03 00 00", StandIn.Log());
-            Assert.Equal(new short[] { 8, -16384, -8, 0 }, ((MaxIIDriver.Vector)messages[0]).Leads.Take(4));
-            Assert.Equal(new[] { typeof(MaxIIDriver.Vector), typeof(MaxIIDriver.SynchronizeItem), typeof(MaxIIDriver.Vector), typeof(MaxIIDriver.SequenceError), typeof(MaxIIDriver.Vector) },
+            Assert.Equal(new short[] { 8, -16384, -8, 0 }, ((MaxIIDriver.Vector)messages[1]).Leads.Take(4));
+            Assert.Equal(new[] { typeof(MaxIIDriver.SynchronizeItem), typeof(MaxIIDriver.Vector), typeof(MaxIIDriver.Vector), typeof(MaxIIDriver.SequenceError), typeof(MaxIIDriver.Vector) },
                 messages.Select(m => m.GetType()));
             Assert.DoesNotContain(StandIn.Log(), l => l.StartsWith("control 4099"));
         }
@@ -167,8 +167,8 @@ namespace Melvilor.Tests
             int again = StandIn.Collect(newCard.Read, 4).Count;
             newCard.StopSampling();
 
-            Assert.Equal(sent, ((MaxIIDriver.SynchronizeItem)messages[1]).Time);
-            Assert.Equal(10, ((MaxIIDriver.Vector)messages[2]).SyncID);
+            Assert.Equal(sent, ((MaxIIDriver.SynchronizeItem)messages[0]).Time);
+            Assert.Equal(10, ((MaxIIDriver.Vector)messages[1]).SyncID);
             Assert.Contains("control 4099 000A 0000", StandIn.Log());
             Assert.IsType<MaxIIDriver.SequenceError>(messages[3]);
             Assert.Equal(4, again);

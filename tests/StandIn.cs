@@ -52,6 +52,22 @@ namespace Melvilor.Tests
             }
             return messages;
         }
+
+        /// <summary>
+        /// Starts a stream and stops it with its messages unread, starts it again and counts what
+        /// one read gives once the second start has streamed.
+        /// </summary>
+        public static int CountAfterAnUnreadStart(Func<bool> start, Action stop, Func<IEnumerable> read)
+        {
+            Assert.True(start());
+            Thread.Sleep(300);
+            stop();
+            Assert.True(start());
+            Thread.Sleep(300);
+            int count = read().Cast<object>().Count();
+            stop();
+            return count;
+        }
     }
 
     /// <summary>

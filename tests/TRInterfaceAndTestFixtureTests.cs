@@ -95,9 +95,7 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 13).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 12).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(new[] { "4028 0002 0000" }, Sent("4028"));
             Assert.Equal(new[] { "4029 0006 0000" }, Sent("4029"));

@@ -217,6 +217,7 @@ namespace Melvilor.Tests
         public void TheHighSpeedStreamGivesItsRecords()
         {
             DateTime sent = new DateTime(2026, 1, 2);
+            Assert.False(device.StartSampling(null, QTDriver.SampleRate.Rate2Hz));
             Assert.True(device.StartSampling(() => sent, QTDriver.SampleRate.Rate1000Hz));
             object[] messages = StandIn.Collect(device.Read, 8).ToArray();
             device.StopSampling();

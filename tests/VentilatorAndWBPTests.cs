@@ -77,14 +77,12 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 12).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 11).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(new[] { "4028 0001 0000" }, Sent("4028"));
             Assert.Equal(new[] { "4029 0005 0000" }, Sent("4029"));
-            Assert.Equal(sent, ((WBP.StreamMessage.Synchronize)messages[0]).Time);
-            Assert.Equal(new[] { 1f, 2f, 3f, 4f }, ((WBP.StreamMessage.BoxFlow)messages[1]).Sites);
+            Assert.Equal(new[] { 1f, 2f, 3f, 4f }, ((WBP.StreamMessage.BoxFlow)messages[0]).Sites);
+            Assert.Equal(sent, ((WBP.StreamMessage.Synchronize)messages[1]).Time);
             Assert.Equal(2, ((WBP.StreamMessage.Bp)messages[2]).Sequence);
             Assert.Equal(120f, ((WBP.StreamMessage.Bp)messages[2]).Sites[2]);
             Assert.Equal(23f, ((WBP.StreamMessage.Temperature)messages[3]).Sites[3]);
@@ -103,7 +101,7 @@ namespace Melvilor.Tests
             Assert.Equal(new short[] { -1, -2, -3, -4 }, biasFlowRegulator.Errors);
             Assert.IsType<WBP.StreamMessage.SequenceError>(messages[10]);
             Assert.Equal(12, messages.Length);
-            Assert.Equal(12, device.TotalDataLost);
+            Assert.Equal(18, device.TotalDataLost);
             Assert.Equal(11, again);
         }
 

@@ -670,6 +670,10 @@ namespace Melvilor.Station.Driver
             if (pipe != null)
                 throw new InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
+
             currentSyncID = 0;
             nextSyncID = CalibratorInformationDescriptorLength;
             nextSequenceNumber = 0;
@@ -815,7 +819,7 @@ namespace Melvilor.Station.Driver
                 // A loop-back sync runs every 5 s. The ID is sent and host time is read on both
                 // sides of the send. If the send took longer than SynchronizationTolerance, the ID
                 // is abandoned and retried after 1 s.
-                if (nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - nextLoopBackTest > 0)
                 {
                     nextLoopBackTest = Environment.TickCount + 5000;
                     currentSyncID = nextSyncID;

@@ -94,9 +94,10 @@ namespace Melvilor.Station.Driver
 
 		public override void GetCalibratorProperties(out float volume, out float pressure)
 		{
-			// Unlike the range and calibration reads, this result is not checked for null or for
-			// its header before the floats are read at offsets 2 and 6.
+			// The floats are read at offsets 2 and 6, after the header.
 			byte[] data = ControlIn((ushort)Requests.GetCalibratorInformation, 0, 0, CalibratorInformationDescriptorLength);
+			if (data == null || data.Length != CalibratorInformationDescriptorLength)
+				throw new Exception("Unexpected data returned from FinePointe NAM unit");
 			volume = BitConverter.ToSingle(data, 2);
 			pressure = BitConverter.ToSingle(data, 2 + 4);
 		}

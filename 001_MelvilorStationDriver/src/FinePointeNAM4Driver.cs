@@ -127,7 +127,7 @@ namespace Melvilor.Station.Driver
 
 			// The first byte must equal the descriptor length and the second byte must be the 0xa0
 			// tag.
-			if (reply[0] != reply.Length || reply[1] != 0xa0)
+			if (reply == null || reply[0] != reply.Length || reply[1] != 0xa0)
 			{
 				throw new Exception("Unexpected data returned from FinePointe NAM unit");
 			}
@@ -142,6 +142,8 @@ namespace Melvilor.Station.Driver
 			// This read-modify-write keeps the rest of the descriptor. Only the volume float at
 			// offset 2 is replaced, and cmH2OPressure is not sent at all.
 			byte[] reply = ControlIn((ushort) FinePointeRequests.GetFlowCalibratorInformationDescriptorRequest, 0, 0, FlowCalibratorInformationDescriptorLength);
+			if (reply == null || reply[0] != reply.Length || reply[1] != 0xa0)
+				return false;
 
 			byte[] volume = BitConverter.GetBytes(mlVolume);
 			Array.Copy(volume, 0, reply, 2, volume.Length);

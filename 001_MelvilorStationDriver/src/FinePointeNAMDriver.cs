@@ -756,6 +756,10 @@ namespace Melvilor.Station.Driver
 			if(this.pipe != null)
 				throw new InvalidOperationException();
 
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear();
+
 			this.currentSyncID = 0;
 			this.nextSyncID = 0x0A;
 			this.nextSequenceNumber = 0;
@@ -853,7 +857,7 @@ namespace Melvilor.Station.Driver
 		public bool GetVoltageMode()
 		{
 			byte[] data = this.ControlIn(0xC0A4, 0, 0, 1);
-			return data[0] != 0x00;
+			return data != null && data[0] != 0x00;
 		}
 
 		public class CalibrationStatus
@@ -1004,7 +1008,7 @@ namespace Melvilor.Station.Driver
 		{
 			if(this.syncTimeSource != null)
 			{
-				if(nextLoopBackTest < Environment.TickCount)
+				if(Environment.TickCount - nextLoopBackTest > 0)
 				{
 					nextLoopBackTest = Environment.TickCount + 5000;
 
@@ -1437,7 +1441,7 @@ namespace Melvilor.Station.Driver
 			byte[] data = this.ControlIn(0xC033, 0, 0, 2);
 
 
-			if(data.Length != 2)
+			if(data == null || data.Length != 2)
 				throw new Exception("Unexpected response from NAM unit.");
 
 			double percent = BitConverter.ToUInt16(data, 0) / 10.0;

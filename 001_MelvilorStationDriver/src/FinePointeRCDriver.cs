@@ -578,11 +578,11 @@ namespace Melvilor.Station.Driver
             return ControlOut((int)MakeSiteFeatureRequest(good), (int)SiteFeature.AcknowledgeCalibrator, 0);
         }
 
-        public Int16 GetCalibratorStatus()
+        public Int16? GetCalibratorStatus()
         {
             // The result packs a state in the low byte and, per the masks, a string ID or a
-            // percentage in the high byte.
-            return (Int16)ControlIn(0xC400, 0, 0, typeof(Int16));
+            // percentage in the high byte. A failed read gives null.
+            return (Int16?)ControlIn(0xC400, 0, 0, typeof(Int16));
         }
 
         public String GetError(int statusArgument)
@@ -653,6 +653,10 @@ namespace Melvilor.Station.Driver
             // Only one stream can run at a time. Call StopSampling before starting again.
             if (this.pipe != null)
                 throw new InvalidOperationException();        // Already Sampling
+
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
 
             // Sync ID support is decided once per driver instance from the firmware version, only
             // for versions above 0.3.27. Without it, records are stamped with the host's current
@@ -792,7 +796,7 @@ namespace Melvilor.Station.Driver
                 // Every 5 s, or 1 s after a slow send, a new sync ID is sent to the instrument. It
                 // is echoed in the upper nibble of the record state byte, which ties host time to
                 // a sample.
-                if (nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - nextLoopBackTest > 0)
                 {
                     nextLoopBackTest = Environment.TickCount + 5000;
                     // Sync IDs cycle 0x0a, 0x0b ... 0x0f, then 0x01 ... 0x0f. They stay within the

@@ -137,6 +137,10 @@ namespace Melvilor.Station.Driver
             if (pipe != null)
                 throw new InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
+
             // Resets sync and sequence tracking, so stale IDs from an earlier session cannot match
             // new vectors. The first loopback sync runs about 500 ms after start.
             currentSyncID = 0x00;
@@ -235,7 +239,7 @@ namespace Melvilor.Station.Driver
                 // longer than SynchronizationTolerance (1 ms), the timestamp is too uncertain, so
                 // the sync is dropped and retried after ResyncIntervalRetry (1000 ms) instead of
                 // ResyncInterval (5000 ms).
-                if (nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - nextLoopBackTest > 0)
                 {
                     nextLoopBackTest = Environment.TickCount + ResyncInterval;
 
@@ -439,7 +443,8 @@ namespace Melvilor.Station.Driver
 
         public void SetForcingFunctionVolume(int site, byte value)
         {
-            ControlOut((int)Requests.SetForcingFunctionVolume, value, (UInt16)site);
+            if (!ControlOut((int)Requests.SetForcingFunctionVolume, value, (UInt16)site))
+                throw new Exception("Unable to set forcing function volume.");
         }
 
         public byte GetForcingFunctionVolume(int site)
@@ -651,10 +656,6 @@ namespace Melvilor.Station.Driver
             // which makes the 10-byte descriptor.
             data.AddRange(BitConverter.GetBytes(date.Ticks));
             
-            // The site is recorded before the request, so GetCalibrationStatus accepts this site
-            // even if the open fails.
-            signalCalibrationSite = site;
-
             if (ControlOut((int)Requests.OpenSignalCalibration, 1, site, data.ToArray()))
             {
                 signalCalibrationSite = site;
@@ -1381,8 +1382,10 @@ namespace Melvilor.Station.Driver
             /// </summary>
             public double DeltaVoltageToFlow(double deltaVoltage)
             {
-                // When a is exactly zero, as with the default linear samples, every branch divides
-                // by zero. The result is then NaN or infinity, not b-scaled flow.
+                // When a is exactly zero, as with the default linear samples, the curve is the line
+                // deltaVoltage = b*flow.
+                if (a == 0.0)
+                    return deltaVoltage / b;
                 if ((a >= 0.0) && (b >= 0))
                 {
                     if (deltaVoltage < 0)

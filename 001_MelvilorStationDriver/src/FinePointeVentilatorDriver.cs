@@ -202,6 +202,10 @@ namespace Melvilor.Station.Driver {
             if (pipe != null)
                 throw new System.InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
+
             #endregion
 
             #region initialize synchronize and sequence testing
@@ -493,9 +497,8 @@ namespace Melvilor.Station.Driver {
             // SynchronizationTolerance (10000 ticks = 1 ms), the host timestamp is too uncertain,
             // so the marker is abandoned and a retry is scheduled 1 s later.
             if (syncTimeSource != null) {
-                // The signed TickCount compare misbehaves when TickCount wraps about every 24.9
-                // days.
-                if (nextLoopBackTest < Environment.TickCount) {
+                // The difference compare stays right when TickCount wraps about every 24.9 days.
+                if (Environment.TickCount - nextLoopBackTest > 0) {
                     nextLoopBackTest = Environment.TickCount + 5000;
                     currentSyncID = nextSyncID;
                     // The ID cycles 10,11,...,100,10,... so it never equals 0, the "nothing

@@ -122,6 +122,10 @@ namespace Melvilor.Station.Driver
             if (_pipe != null)
                 throw new System.InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (_messageQueueSyncRoot)
+                _messageQueue.Clear();
+
             _currentSyncID = 0;
             _nextSyncID = 10;
             _nextSequenceNumber = 0;
@@ -271,7 +275,7 @@ namespace Melvilor.Station.Driver
                 // A loop-back test runs about every 5 s. A new sync ID is sent and the host time
                 // is recorded, and when a stream message echoes that ID a Synchronize message pins
                 // that sample to the host time.
-                if (_nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - _nextLoopBackTest > 0)
                 {
                     _nextLoopBackTest = Environment.TickCount + 5000;
 
@@ -350,16 +354,16 @@ namespace Melvilor.Station.Driver
                     if (StreamMessage.BoxFlow.IsMessageType(buffer[i]))
                     {
                         StreamMessage.BoxFlow boxflow = new StreamMessage.BoxFlow(buffer, i);
-                        message = boxflow;
-                        TestSynchronize(boxflow.SyncID);
                         TestSequenceNumber(boxflow.Sequence);
+                        _messageQueue.Add(boxflow);
+                        TestSynchronize(boxflow.SyncID);
                     }
                     else if (StreamMessage.Bp.IsMessageType(buffer[i]))
                     {
                         StreamMessage.Bp bp = new StreamMessage.Bp(buffer, i);
-                        message = bp;
-                        TestSynchronize(bp.SyncID);
                         TestSequenceNumber(bp.Sequence);
+                        _messageQueue.Add(bp);
+                        TestSynchronize(bp.SyncID);
                     }
                     else
                     {
@@ -373,7 +377,7 @@ namespace Melvilor.Station.Driver
                                 // The lost-sample count is a 16-bit value at byte 1 of the
                                 // message. It accumulates until BeginCalibration resets it.
                                 TotalDataLost += BitConverter.ToUInt16(buffer, i + 1);
-                                message = new StreamMessage.DataLost("Data Lost in FinePointe WBP Unit : " + BitConverter.ToInt16(buffer, i + 1), null);
+                                message = new StreamMessage.DataLost("Data Lost in FinePointe WBP Unit : " + BitConverter.ToUInt16(buffer, i + 1), null);
                                 break;
 
                             case StreamMessage.BiasFlowRegulator.MessageType:

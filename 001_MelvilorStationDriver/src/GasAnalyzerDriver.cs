@@ -359,6 +359,10 @@ namespace Melvilor.Station.Driver
 			// second pipe would replace the one being serviced.
 			if (pipe != null)
 				throw new InvalidOperationException ();
+
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear ();
             
 			IntPtr interfaceHandle = GetAssociatedInterface (0);
 			// Streaming uses alternate setting 1 of interface 0. Stop returns the interface to

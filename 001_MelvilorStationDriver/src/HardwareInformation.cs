@@ -59,13 +59,11 @@ namespace Melvilor.Station.Driver
 
 		public override int GetHashCode ()
 		{
-			// The version and part number are added only when non-null. Objects equal through a
-			// null version can still hash differently.
+			// The part number is added only when non-null. The version is left out, because a null
+			// version equals any version.
 			int hash = this.GetType ().GetHashCode () + this.productId.GetHashCode ();
 			if (this.partNumber != null)
 				hash += this.partNumber.GetHashCode ();
-			if (this.hardwareVersion != null)
-				hash += this.hardwareVersion.GetHashCode ();
 			return hash;
 		}
 
@@ -89,8 +87,8 @@ namespace Melvilor.Station.Driver
 
 		public static ushort GetBcdVersion (Version version)
 		{
-			ushort bcdDevice = (ushort)(version.Revision & 0xF);
-			bcdDevice += (ushort)((version.Build & 0xF) << 4);
+			ushort bcdDevice = (ushort)(Math.Max (version.Revision, 0) & 0xF);
+			bcdDevice += (ushort)((Math.Max (version.Build, 0) & 0xF) << 4);
 			bcdDevice += (ushort)((version.Minor & 0xF) << 8);
 			bcdDevice += (ushort)((version.Major & 0xF) << 12);
 			return bcdDevice;

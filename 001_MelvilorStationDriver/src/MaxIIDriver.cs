@@ -243,6 +243,9 @@ namespace Melvilor.Station.Driver
                 try
                 {
                     StopSampling();
+                    if (streamBlocks != null)
+                        foreach (AsyncReadWinUsbPipe.Block bk in streamBlocks)
+                            bk.Dispose();
                 }
                 catch { }
             }
@@ -325,6 +328,10 @@ namespace Melvilor.Station.Driver
         {
             if (pipe != null)
                 throw new InvalidOperationException();
+
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
 
             //ok clear any sampling first incase one is running...
             ControlOut(0x01, 0x100, 0);
@@ -556,7 +563,7 @@ namespace Melvilor.Station.Driver
             {
                 //to work out the time shift from the PC/USB to the actual 
                 //hardware device, we send a signal....in this case an optocoupler 
-                if ((nextLoopBackTest < Environment.TickCount) && (this.blocksToSkip == 0))
+                if ((Environment.TickCount - nextLoopBackTest > 0) && (this.blocksToSkip == 0))
                 {
                     //loop back test every 4 seconds
 
@@ -602,13 +609,11 @@ namespace Melvilor.Station.Driver
                 data = pipe.ReadNext();
             }
 
-            // While the counter is still nonzero after its decrement, the block just read is
-            // dropped.
+            // While the counter is nonzero, the block just read is dropped and counted off.
             if (blocksToSkip != 0)
             {
                 blocksToSkip--;
-                if (blocksToSkip != 0)
-                    return;
+                return;
             }
 
             if (data == null)

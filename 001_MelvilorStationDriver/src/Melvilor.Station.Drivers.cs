@@ -1037,6 +1037,10 @@ namespace Melvilor.Station.Driver
 			if (pipe != null)
 				throw new InvalidOperationException();
 
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear();
+
 			this.currentSyncID = 0;
 			// Sync IDs cycle from 10 through 100 and then wrap back to 10, so 0 is never sent and
 			// can serve as "no sync pending". The starting value happens to equal
@@ -1108,11 +1112,11 @@ namespace Melvilor.Station.Driver
 			if (this.syncTimeSource != null)
 			{
 			// Keep system time sync with the device;
-				if (this.nextLoopBackTest < Environment.TickCount)
+				if (Environment.TickCount - this.nextLoopBackTest > 0)
 				{
 					// A loopback sync is attempted every 5 s. Environment.TickCount is a signed
-					// millisecond counter, so this comparison goes wrong when it wraps after about
-					// 24.9 days of uptime.
+					// millisecond counter that wraps after about 24.9 days of uptime, so the
+					// times are compared by their difference.
 					this.nextLoopBackTest = Environment.TickCount + 5000;
 					this.currentSyncID = this.nextSyncID;
 					++this.nextSyncID;
@@ -1352,7 +1356,7 @@ namespace Melvilor.Station.Driver
 		public bool GetVoltageMode()
 		{
 			byte[] data = this.ControlIn((ushort)Requests.GetVoltageMode, 0, 0, 1);
-			return data[0] != 0;
+			return data != null && data[0] != 0;
 		}
 	
 		/// <summary>
@@ -1755,6 +1759,8 @@ namespace Melvilor.Station.Driver
 		public void GetPlayState(out bool enabled, out bool state)
 		{
 			byte[] playState = this.ControlIn((ushort)Requests.GetPlayState, 0, 0, 1);
+			if (playState == null)
+				throw new InvalidOperationException("Unexpected response from the FinePointe Tower hardware.");
 			enabled = (playState[0] & 0x01) != 0;
 			state = (playState[0] & 0x02) != 0;
 		}

@@ -122,7 +122,7 @@ namespace Melvilor.Station.Driver
         public bool GetVoltageMode()
         {
             byte[] buffer = ControlIn((ushort)Requests.GetVoltageMode, 0, 0, 1);
-            return buffer[0] != 0;
+            return buffer != null && buffer[0] != 0;
         }
 
         public class SignalCalibration
@@ -300,7 +300,7 @@ namespace Melvilor.Station.Driver
 
         /// <summary>
         /// Maps a period to the fastest rate whose period does not exceed it. For example, 3 ms
-        /// gives 500 Hz and 700 ms gives 2 Hz. Periods under 500 ticks (50 µs) throw.
+        /// gives 500 Hz and 700 ms gives 2 Hz. Periods under 5000 ticks (0.5 ms) throw.
         /// </summary>
         public static SampleRate GetRate(TimeSpan period)
         {
@@ -328,7 +328,7 @@ namespace Melvilor.Station.Driver
             if (period.Ticks >= TimeSpan.FromMilliseconds(1).Ticks)
                 return SampleRate.Rate1000Hz;
 
-            if (period.Ticks >= TimeSpan.FromTicks(500).Ticks)
+            if (period.Ticks >= TimeSpan.FromTicks(5000).Ticks)
                 return SampleRate.Rate2000Hz;
             throw new ArgumentException("Unknown Period.");
         }
@@ -650,6 +650,10 @@ namespace Melvilor.Station.Driver
             if (pipe != null)
                 throw new InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
+
             int vectorsPerBlock = 8;
             this.syncTimeSource = syncTimeSource;
             this.currentSyncID = 0;
@@ -708,6 +712,9 @@ namespace Melvilor.Station.Driver
                         uSecsBetweenBlocks = 100000;
                         vectorsPerBlock = 2;
                         break;
+                    // On high speed, 2 Hz has no setting either.
+                    default:
+                        return false;
                 }
             }
             else
@@ -871,7 +878,7 @@ namespace Melvilor.Station.Driver
             {
                 // A sync round is due every 5 s. The host time read just after SendSyncID is kept
                 // as the time that ID was sent.
-                if (nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - nextLoopBackTest > 0)
                 {
                     nextLoopBackTest = Environment.TickCount + 5000;
                     // Sync IDs cycle through 10..100 and 0 means none is pending. After 100 the

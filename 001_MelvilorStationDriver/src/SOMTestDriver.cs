@@ -505,6 +505,10 @@ namespace Melvilor.Station.Driver
 			if (pipe != null)
 				throw new InvalidOperationException();
 
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear();
+
 			currentSyncID = 0;
 			// Sync IDs cycle from 10 to 100, so 0 can stay reserved to mean that no sync packet is
 			// outstanding.
@@ -624,9 +628,9 @@ namespace Melvilor.Station.Driver
 			//
 			if (syncTimeSource != null)
 			{
-				// TickCount wraps about every 24.9 days, and after the wrap this comparison can
-				// put off the next sync for a long time.
-				if (nextLoopBackTest < Environment.TickCount)
+				// TickCount wraps about every 24.9 days; the difference compare stays right across
+				// the wrap.
+				if (Environment.TickCount - nextLoopBackTest > 0)
 				{
 					// While a sync is outstanding, a new one is sent at most every 5 seconds.
 					nextLoopBackTest = Environment.TickCount + 5000;

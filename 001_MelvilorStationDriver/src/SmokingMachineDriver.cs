@@ -880,7 +880,7 @@ namespace Melvilor.Station.Driver
 			if (null != syncTimeSource)
 			{
 				// Only test on timeout
-				if (nextLoopBackTest < Environment.TickCount)
+				if (Environment.TickCount - nextLoopBackTest > 0)
 				{
 					// Start next loop back test
 					nextLoopBackTest = Environment.TickCount + 5000;
@@ -1050,6 +1050,10 @@ namespace Melvilor.Station.Driver
 			// Sampling can be started only once. A second start without StopSampling throws.
 			if (null != pipe)
 				throw new InvalidOperationException();
+
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear();
 
 			// Resets the sync and sequence tracking so the new stream re-seeds them. Setting
 			// nextLoopBackTest to now makes the first sync test run on the next service pass.

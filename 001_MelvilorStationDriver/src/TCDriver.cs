@@ -101,6 +101,10 @@ namespace Melvilor.Station.Driver
 			if (pipe != null)
 				throw new InvalidOperationException();
 
+			// Records left from an earlier session are dropped.
+			lock (messageQueueSyncRoot)
+				messageQueue.Clear();
+
 			// Zero means the next vector is taken as the starting sequence without an error.
 			nextSequenceNumber = 0;
 
@@ -115,8 +119,8 @@ namespace Melvilor.Station.Driver
 				for (int i = 0; i < streamBlocks.Length; i++)
 					streamBlocks[i] = new AsyncReadWinUsbPipe.Block(48 * StreamMessage.ByteSize);
 			}
-			// This works out to 48 x 4 x 5 = 960 bytes per read request, so the 20 byte floor does
-			// not take effect at the current sizes.
+			// This is the pipe's timeout, not a read size: 48 x 4 x 5 = 960 ms, so the 20 ms floor
+			// does not take effect at the current sizes. Each read fills one 48-message block.
 			UInt32 readLength = (UInt32)(48 * streamBlocks.Length * 5);
 			if (readLength < 20)
 				readLength = 20;

@@ -805,6 +805,10 @@ namespace Melvilor.Station.Driver
             if (pipe != null)
                 throw new InvalidOperationException();
 
+            // Records left from an earlier session are dropped.
+            lock (messageQueueSyncRoot)
+                messageQueue.Clear();
+
             // Estimate the number of blocks needed to keep the pipes from overflowing....
             //     The number of blocks = average block injestion rate * pipe processing latency.
             //
@@ -993,7 +997,7 @@ namespace Melvilor.Station.Driver
         {
             if (syncTimeSource != null)
             {
-                if (nextLoopBackTest < Environment.TickCount)
+                if (Environment.TickCount - nextLoopBackTest > 0)
                 {
                     // Sync pings run every 5 seconds when a time source was given.
                     nextLoopBackTest = Environment.TickCount + 5000;
@@ -1239,7 +1243,7 @@ namespace Melvilor.Station.Driver
                             0x001, // Nacked in
                             1);
 
-                    if (data == null)
+                    if (data == null || data.Length == 0)
                         return null;
 
                     return data[0];

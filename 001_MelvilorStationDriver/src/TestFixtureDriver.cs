@@ -148,6 +148,10 @@ namespace Melvilor.Station.Driver
 			if (_pipe != null)
 				throw new InvalidOperationException();
 
+			// Records left from an earlier session are dropped.
+			lock (_messageQueueSyncRoot)
+				_messageQueue.Clear();
+
 			// All loopback and sequence state is reset so that the first record after a start is
 			// accepted rather than flagged.
 			_currentSyncID = 0;
@@ -296,7 +300,7 @@ namespace Melvilor.Station.Driver
 			{
 				// A loopback is due every 5 seconds. It also comes due sooner when
 				// TestSequenceNumber resets _nextLoopBackTest after a sequence error.
-				if (_nextLoopBackTest < Environment.TickCount)
+				if (Environment.TickCount - _nextLoopBackTest > 0)
 				{
 					_nextLoopBackTest = Environment.TickCount + 5000;
 					// Sync IDs cycle through 10..100 and then wrap back to 10. Zero is never sent,
@@ -1188,8 +1192,8 @@ namespace Melvilor.Station.Driver
 		public int GetGasSelect()
 		{
 			byte[] data = ControlIn((int)Requests.GetGasSelect, 0, 0, 1);
-			// -1 is returned when the reply is not exactly one byte.
-			if (data.Length == 1)
+			// -1 is returned when the read fails or the reply is not exactly one byte.
+			if (data != null && data.Length == 1)
 				return data[0];
 			return -1;
 		}

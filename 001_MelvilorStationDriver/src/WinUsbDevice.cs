@@ -375,7 +375,7 @@ namespace Melvilor.Station.Driver
             packet.Length = Convert.ToUInt16(maximumLength);
 
             // Bit 7 of RequestType must be set for an IN (device-to-host) request, and the length
-            // must fit controlDataBuffer. Both are checked only in debug builds.
+            // must fit controlDataBuffer. The direction is checked only in debug builds.
             System.Diagnostics.Debug.Assert(0x80 == (packet.RequestType & 0x80));
             System.Diagnostics.Debug.Assert(packet.Length <= controlDataBufferLength);
 
@@ -383,8 +383,9 @@ namespace Melvilor.Station.Driver
 
             lock (controlSyncRoot)
             {
-                // A closed or disposed device returns null here instead of calling WinUSB.
-                if (controlDataBuffer == IntPtr.Zero || winUsbHandle == IntPtr.Zero)
+                // A closed or disposed device, or a length over the buffer, returns null here
+                // instead of calling WinUSB.
+                if (controlDataBuffer == IntPtr.Zero || winUsbHandle == IntPtr.Zero || packet.Length > controlDataBufferLength)
                     return null;
 
                 r = WinUsb_ControlTransfer(winUsbHandle,
@@ -393,15 +394,15 @@ namespace Melvilor.Station.Driver
                     (UInt32)packet.Length,
                     out transferred,
                     IntPtr.Zero);
-            }
 
-            if (r)
-            {
-                // The result holds only the bytes actually transferred, which can be fewer than
-                // maximumLength.
-                Byte[] data = new Byte[(int)transferred];
-                Marshal.Copy(controlDataBuffer, data, 0, data.Length);
-                return data;
+                if (r)
+                {
+                    // The result holds only the bytes actually transferred, which can be fewer than
+                    // maximumLength.
+                    Byte[] data = new Byte[(int)transferred];
+                    Marshal.Copy(controlDataBuffer, data, 0, data.Length);
+                    return data;
+                }
             }
 
             System.Diagnostics.Debug.WriteLine("WinUsbDevice.ControlIn({0:X4}, {1}, {2} - {3}): {4}", request, value, index, maximumLength, new Win32Exception().Message);
@@ -436,19 +437,19 @@ namespace Melvilor.Station.Driver
                     (UInt32)packet.Length,
                     out transferred,
                     IntPtr.Zero);
-            }
 
-            if (r)
-            {
-                // The typed overload accepts only a reply exactly the size of resultType. A short
-                // reply yields null.
-                if (transferred != packet.Length)
+                if (r)
                 {
-                    System.Diagnostics.Debug.WriteLine("Unexpected result from device.");
-                    return null;
-                }
+                    // The typed overload accepts only a reply exactly the size of resultType. A
+                    // short reply yields null.
+                    if (transferred != packet.Length)
+                    {
+                        System.Diagnostics.Debug.WriteLine("Unexpected result from device.");
+                        return null;
+                    }
 
-                return Marshal.PtrToStructure(controlDataBuffer, resultType);
+                    return Marshal.PtrToStructure(controlDataBuffer, resultType);
+                }
             }
 
             System.Diagnostics.Debug.WriteLine("WinUsbDevice.ControlIn({0:X4}, {1}, {2} - {3}): {4}", request, value, index, GetType().FullName, new Win32Exception().Message);
@@ -457,16 +458,28 @@ namespace Melvilor.Station.Driver
 
         protected override bool ControlOut(int request, int value, int index, object data)
         {
-            Marshal.StructureToPtr(data, controlDataBuffer, false);
+            lock (controlSyncRoot)
+            {
+                if (controlDataBuffer == IntPtr.Zero)
+                    return false;
+                Marshal.StructureToPtr(data, controlDataBuffer, false);
 
-            return ControlOut(request, value, index, controlDataBuffer, Marshal.SizeOf(data));
+                return ControlOut(request, value, index, controlDataBuffer, Marshal.SizeOf(data));
+            }
         }
 
         protected override bool ControlOut(int request, int value, int index, Byte[] data)
         {
-            Marshal.Copy(data, 0, controlDataBuffer, data.Length);
+            // The data is copied under the lock, so no other transfer or Close can touch the
+            // buffer meanwhile. Data longer than the buffer is not sent.
+            lock (controlSyncRoot)
+            {
+                if (controlDataBuffer == IntPtr.Zero || data.Length > controlDataBufferLength)
+                    return false;
+                Marshal.Copy(data, 0, controlDataBuffer, data.Length);
 
-            return ControlOut(request, value, index, controlDataBuffer, data.Length);
+                return ControlOut(request, value, index, controlDataBuffer, data.Length);
+            }
         }
 
         private bool ControlOut(int request, int value, int index, IntPtr buffer, int dataLength)
@@ -667,24 +680,25 @@ namespace Melvilor.Station.Driver
                     (UInt32)packet.Length,
                     out lengthTransferred,
                     IntPtr.Zero);
-            }
-            if (r)
-            {
-                // The first two bytes are bLength and bDescriptorType. A reply of 2 bytes or fewer
-                // is an empty string and is not cached.
-                if (lengthTransferred <= 2)
-                    return "";
 
-                byte[] data = new Byte[(int)lengthTransferred];
-                Marshal.Copy(controlDataBuffer, data, 0, data.Length);
+                if (r)
+                {
+                    // The first two bytes are bLength and bDescriptorType. A reply of 2 bytes or
+                    // fewer is an empty string and is not cached.
+                    if (lengthTransferred <= 2)
+                        return "";
 
-                // The text is UTF-16LE after the 2-byte header. For example, 10 bytes transferred
-                // gives 8 bytes, which is 4 characters.
-                String str = Encoding.Unicode.GetString(data, 2, data.Length - 2);
+                    byte[] data = new Byte[(int)lengthTransferred];
+                    Marshal.Copy(controlDataBuffer, data, 0, data.Length);
 
-                // The cache is keyed by string index only, not by language ID.
-                strings[bStringIndex] = str;
-                return str;
+                    // The text is UTF-16LE after the 2-byte header. For example, 10 bytes
+                    // transferred gives 8 bytes, which is 4 characters.
+                    String str = Encoding.Unicode.GetString(data, 2, data.Length - 2);
+
+                    // The cache is keyed by string index only, not by language ID.
+                    strings[bStringIndex] = str;
+                    return str;
+                }
             }
 
             return null;
@@ -1237,6 +1251,8 @@ namespace Melvilor.Station.Driver
                         disposed = true;
                         Marshal.FreeHGlobal(buffer);
                         Marshal.FreeHGlobal(currentOverlapped);
+                        if (disposing)
+                            completeEvent.Close();
                     }
                 }
             }
