@@ -100,6 +100,8 @@ namespace Melvilor.Station.Driver
         public void GetCalibratorProperties(out float volume, out float pressure)
         {
             byte[] descriptor = this.ControlIn((ushort)Requests.GetCalibratorInformation, 0, 0, CalibratorInformationDescriptorLength);
+            if (descriptor == null || descriptor.Length != CalibratorInformationDescriptorLength)
+                throw new Exception("Unexpected data returned from Advanced Bias Flow unit");
             volume = BitConverter.ToSingle(descriptor, 2);
             pressure = BitConverter.ToSingle(descriptor, 6);
         }

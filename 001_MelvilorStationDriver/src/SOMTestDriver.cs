@@ -221,8 +221,8 @@ namespace Melvilor.Station.Driver
 			// The request asks for exactly the 10 byte calibrator packet; volume starts at byte 2
 			// and pressure at byte 6, after the length and ID bytes.
 			byte[] data = ControlIn((UInt16)Requests.GetCalibratorInformation, 0, 0, CalibratorInformationDescriptorLength);
-			// There is no null or length check here, so a failed or short transfer surfaces as an
-			// exception from BitConverter rather than a false return.
+			if (data == null || data.Length != CalibratorInformationDescriptorLength)
+				throw new Exception("Unexpected data returned from Advanced Bias Flow unit");
 			volume = BitConverter.ToSingle(data, 2);
 			pressure = BitConverter.ToSingle(data, 6);
 		}
