@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using Melvilor.Station.Driver;
 using WFlash;
 using Xunit;
@@ -120,6 +122,8 @@ namespace Melvilor.Tests
 
             Assert.Equal(new uint[] { 0x3C81F0, 0x3C81FC, 0x3C8200, 0x3C820C, 0x3C8218 }, records.Select(r => r.Address));
             Assert.Equal(new[] { 12, 4, 12, 12, 8 }, records.Select(r => r.Data.Length));
+            Assert.Equal(new uint[] { 0x10000100, 0x10000200 }, new SRecord(0x10000100, new byte[0x200]).Align().Select(r => r.Address));
+            Assert.Contains("S113FFF000000000000000000000000000000000FD", new SRecord(0xFFF0, new byte[16]).ToString(SRecord.RecordType.S1));
         }
     }
 
@@ -198,6 +202,7 @@ namespace Melvilor.Tests
 
             Logger.Initialize(path);
             Logger.WriteMessage("first message");
+            AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Dynamic"), AssemblyBuilderAccess.Run);
             Logger.WriteReport(new InvalidOperationException("broken flash"));
 
             Assert.Equal(0x19001, File.ReadAllText(Logger.ReportBackupFilename).Length);

@@ -190,13 +190,15 @@ namespace WFlash
                 arg.device = device;
                 arg.File = ffn.File;
 
-                // Refresh and Exit are disabled as well as Flash, so the list and form stay as
-                // they are while the worker uses the device.
+                // The device list, Refresh, Exit and Serial Number are disabled as well as Flash,
+                // so the list and form stay as they are while the worker uses the device.
                 listBoxProgress.Items.Clear();
                 listBoxProgress.Visible = true;
                 buttonFlash.Enabled = false;
                 buttonRefresh.Enabled = false;
                 buttonExit.Enabled = false;
+                listViewDevice.Enabled = false;
+                buttonSerialNumber.Enabled = false;
 
                 flashWorker.RunWorkerAsync(arg);
             }
@@ -327,6 +329,8 @@ namespace WFlash
             buttonFlash.Enabled = true;
             buttonRefresh.Enabled = true;
             buttonExit.Enabled = true;
+            listViewDevice.Enabled = true;
+            buttonSerialNumber.Enabled = true;
 
             LoadDeviceList();
         }

@@ -281,7 +281,8 @@ namespace WFlash
 				reportBuilder.AppendLine("------------------------------------------");
 				reportBuilder.AppendFormat("{0}\tVersion\tDate\r\n", "Name".PadRight(30));
 				foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-					reportBuilder.AppendFormat("{0}\t{1}\t{2}\r\n", assembly.GetName().Name.PadRight(30), assembly.GetName().Version, File.GetLastWriteTime(assembly.Location));
+					reportBuilder.AppendFormat("{0}\t{1}\t{2}\r\n", assembly.GetName().Name.PadRight(30), assembly.GetName().Version,
+						assembly.IsDynamic || assembly.Location.Length == 0 ? null : (object)File.GetLastWriteTime(assembly.Location));
 				reportBuilder.AppendLine();
 				reportBuilder.AppendLine("Memory Usage");
 				reportBuilder.AppendLine("------------------------------------------");

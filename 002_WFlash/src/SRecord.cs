@@ -122,7 +122,7 @@ namespace WFlash
 		{
 			if ((address & 0x1ff) == 0)
 				return new SRecord[] { this };
-			uint smallenoughaddress = (address & 0x0FFFFE00) + 0x200;
+			uint smallenoughaddress = (address & 0xFFFFFE00) + 0x200;
 			if (smallenoughaddress >= NextAddress)
 				return new SRecord[] { this };
 			else
@@ -168,7 +168,7 @@ namespace WFlash
 			switch (rtype)
 			{
 				case RecordType.S1:
-					if (address > 0xFFFF || address + data.Length > 0xFFFF)
+					if (address > 0xFFFF || address + data.Length > 0x10000)
 						throw new FormatException("S Record cannot be represented as an S1 record.");
 					foreach (SRecord srecord in Fracture(32))
 					{
@@ -195,7 +195,7 @@ namespace WFlash
 					break;
 
 				case RecordType.S2:
-					if (address > 0xFFFFFF || address + data.Length > 0xFFFFFF)
+					if (address > 0xFFFFFF || address + data.Length > 0x1000000)
 						throw new FormatException("S Record cannot be represented as an S2 record.");
 					foreach (SRecord srecord in Fracture(32))
 					{
