@@ -397,8 +397,8 @@ namespace Melvilor.Station.Driver
 
                 if (r)
                 {
-                    // The result holds only the bytes actually transferred, which can be fewer than
-                    // maximumLength.
+                    // The result holds only the bytes actually transferred, which can be fewer
+                    // than maximumLength.
                     Byte[] data = new Byte[(int)transferred];
                     Marshal.Copy(controlDataBuffer, data, 0, data.Length);
                     return data;
