@@ -163,9 +163,7 @@ namespace Melvilor.Tests
             Assert.True(newCard.StartSampling(() => sent, TimeSpan.FromMilliseconds(1)));
             object[] messages = StandIn.Collect(newCard.Read, 5).ToArray();
             newCard.StopSampling();
-            Assert.True(newCard.StartSampling(null, TimeSpan.FromMilliseconds(1)));
-            int again = StandIn.Collect(newCard.Read, 4).Count;
-            newCard.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => newCard.StartSampling(null, TimeSpan.FromMilliseconds(1)), newCard.StopSampling, newCard.Read);
 
             Assert.Equal(sent, ((MaxIIDriver.SynchronizeItem)messages[0]).Time);
             Assert.Equal(10, ((MaxIIDriver.Vector)messages[1]).SyncID);

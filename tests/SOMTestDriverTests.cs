@@ -68,9 +68,7 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 5).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 4).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(sent, ((Message.SynchronizeItem)messages[0]).Time);
             Assert.Equal(new float[] { 1, 2, 3, 4 }, ((Message.Vector)messages[1]).Flow);

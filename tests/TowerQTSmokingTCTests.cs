@@ -120,9 +120,7 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 13).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 12).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(sent, ((Tower.StreamMessage.Synchronize)messages[0]).Time);
             Tower.StreamMessage.Flow[] flows = messages.OfType<Tower.StreamMessage.Flow>().ToArray();

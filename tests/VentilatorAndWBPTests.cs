@@ -51,9 +51,7 @@ namespace Melvilor.Tests
             Assert.True(device.StartSampling(() => sent));
             object[] messages = StandIn.Collect(device.Read, 5).ToArray();
             device.StopSampling();
-            Assert.True(device.StartSampling(null));
-            int again = StandIn.Collect(device.Read, 4).Count;
-            device.StopSampling();
+            int again = StandIn.CountAfterAnUnreadStart(() => device.StartSampling(null), device.StopSampling, device.Read);
 
             Assert.Equal(sent, ((FinePointeVentilatorDriver.StreamMessage.Synchronize)messages[0]).Time);
             FinePointeVentilatorDriver.StreamMessage.Data data = (FinePointeVentilatorDriver.StreamMessage.Data)messages[1];
