@@ -114,7 +114,7 @@ namespace Melvilor.Station.Driver
             // floats in host byte order. GetCalibratorProperties reads them back from offsets 2
             // and 6.
             byte[] descriptor = new byte[CalibratorInformationDescriptorLength] {
-                    (byte)CalibratorInformationDescriptorLength, (byte)0xa3,
+                    CalibratorInformationDescriptorLength, 0xa3,
 		            arrVolume[0], arrVolume[1], arrVolume[2], arrVolume[3],
 		            arrPressure[0], arrPressure[1], arrPressure[2], arrPressure[3]
             };
@@ -499,7 +499,7 @@ namespace Melvilor.Station.Driver
         {
             byte[] arrDate = BitConverter.GetBytes(currentDate.ToBinary());
             byte[] descriptor = new byte[CalibratorInformationDescriptorLength] {
-                    (byte)CalibratorInformationDescriptorLength, (byte)0xa7,
+                    CalibratorInformationDescriptorLength, 0xa7,
                     arrDate[0], arrDate[1], arrDate[2], arrDate[3], arrDate[4], arrDate[5], arrDate[6], arrDate[7]
             };
 
@@ -623,7 +623,7 @@ namespace Melvilor.Station.Driver
                 return null;
             // Unlike the other descriptors, the second byte repeats the length instead of holding
             // a type tag.
-            if ((descriptor[0] != descriptor.Length) || (descriptor[1] != BiasFlowSettingsDescriptorSize)
+            if ((descriptor[0] != descriptor.Length) || (descriptor[1] != 0x16)
                 || descriptor.Length != BiasFlowSettingsDescriptorSize)
                 throw new Exception("Unexpected data returned from Advanced Bias Flow unit");
 
@@ -647,7 +647,7 @@ namespace Melvilor.Station.Driver
                 throw new ArgumentException("Invalid number of flow.");
             byte[] buffer = new byte[BiasFlowSettingsDescriptorSize];
             buffer[0] = BiasFlowSettingsDescriptorSize;
-            buffer[1] = BiasFlowSettingsDescriptorSize;
+            buffer[1] = 0x16;
             int offset = 2;
 
             foreach (float f in flow)
@@ -677,7 +677,7 @@ namespace Melvilor.Station.Driver
                 messageQueue.Clear();
 
             currentSyncID = 0;
-            nextSyncID = CalibratorInformationDescriptorLength;
+            nextSyncID = 0x0A;
             nextSequenceNumber = 0;
             this.syncTimeSource = syncTimeSource;
             nextLoopBackTest = Environment.TickCount;
@@ -692,13 +692,13 @@ namespace Melvilor.Station.Driver
             // exactly ten 25-byte records.
             if (streamBlocks == null)
             {
-                streamBlocks = new WinUsbDevice.AsyncReadWinUsbPipe.Block[CalibratorInformationDescriptorLength];
+                streamBlocks = new WinUsbDevice.AsyncReadWinUsbPipe.Block[10];
                 for (int i = 0; i < streamBlocks.Length; i++)
                     streamBlocks[i] = new WinUsbDevice.AsyncReadWinUsbPipe.Block(250);
             }
 
             // 10 * 10 blocks * 2 = 200 ms read timeout, never below 20 ms.
-            uint timeout = (uint)(CalibratorInformationDescriptorLength * streamBlocks.Length * 2);
+            uint timeout = (uint)(10 * streamBlocks.Length * 2);
             if (timeout < 20)
                 timeout = 20;
 
@@ -770,7 +770,7 @@ namespace Melvilor.Station.Driver
                 case BiasFlow2Driver.Diagnostic.NackOut:
                     if (this.ControlOut(0x409A, 0, 0x01, new byte[]
                         {
-                            (byte)'I', (byte)3, (byte)2, (byte)6, (byte)2, (byte)4
+                            (byte)'I', 3, 2, 6, 2, 4
                         }))
                     {
                         return 0x01;
@@ -828,7 +828,7 @@ namespace Melvilor.Station.Driver
                     nextSyncID++;
                     // IDs cycle from 10 to 100, which keeps 0 free to mean "none pending".
                     if (nextSyncID > 100)
-                        nextSyncID = CalibratorInformationDescriptorLength;
+                        nextSyncID = 0x0A;
                     DateTime testTime = syncTimeSource();
                     if (SendSyncID(currentSyncID))
                     {

@@ -158,9 +158,8 @@ namespace Melvilor.Station.Driver
 			// round-trips only through FromBinary.
 			DateTime date = DateTime.FromBinary(BitConverter.ToInt64(data, 2));
 
-			// The floats start at offset 10 because the header is 2 bytes and the date is 8; the
-			// length constant happens to match that.
-			int offset = CalibratorInformationDescriptorLength;
+			// The floats start at offset 10 because the header is 2 bytes and the date is 8.
+			int offset = 10;
 			float offsetNasalA = BitConverter.ToSingle(data, offset); offset += 4;
 			float gainNasalA = BitConverter.ToSingle(data, offset); offset += 4;
 			float densityNasalA = BitConverter.ToSingle(data, offset); offset += 4;
@@ -198,7 +197,7 @@ namespace Melvilor.Station.Driver
 
 				DateTime date = DateTime.FromBinary(BitConverter.ToInt64(data, 2));
 
-				int offset = CalibratorInformationDescriptorLength;
+				int offset = 10;
 				float offsetNasalA = BitConverter.ToSingle(data, offset); offset += 4;
 				float gainNasalA = BitConverter.ToSingle(data, offset); offset += 4;
 				float densityNasalA = BitConverter.ToSingle(data, offset); offset += 4;

@@ -112,10 +112,10 @@ namespace Melvilor.Station.Driver
 
 			BootLoaderInterface.Block[] availableBlocks = new[]
 			{
-				new BootLoaderInterface.Block(0x00, 0x00, (ushort) 0xc000, (ushort)0xedff),
-				new BootLoaderInterface.Block(0x00, 0x00, (ushort) 0x4000, (ushort)0x7fff),
-				new BootLoaderInterface.Block(0xff, 0xff, (ushort) 0x8000, (ushort)0xadff),
-				new BootLoaderInterface.Block(0xf8, 0xfd, (ushort) 0x8000, (ushort)0xbfff),
+				new BootLoaderInterface.Block(0x00, 0x00, 0xc000, 0xedff),
+				new BootLoaderInterface.Block(0x00, 0x00, 0x4000, 0x7fff),
+				new BootLoaderInterface.Block(0xff, 0xff, 0x8000, 0xadff),
+				new BootLoaderInterface.Block(0xf8, 0xfd, 0x8000, 0xbfff),
 			};
 			
 			return new WindowsDevice.BootLoaderInterfaceV100(this, DeviceDescription, MCU.HCS12X, 0x00ee00, 256, availableBlocks, 0xef00, "BPT0400");

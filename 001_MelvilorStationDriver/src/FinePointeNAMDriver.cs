@@ -1198,13 +1198,13 @@ namespace Melvilor.Station.Driver
 			nasal = float.NaN;
 			thoracic = float.NaN;
 
-			byte[] result = this.ControlIn(0xC416, siteIndex, 0, 10);
+			byte[] result = this.ControlIn(0xC416, siteIndex, 0, BiasFlowSettingsDescriptorSize);
 			if(result == null)
 				return false;
 
 			//The size of the returned message should match the size reported in its header
 			//The type of the returned message should match the expected type for this structure
-			if(result[0] != result.Length || result[1] != 0x16 || result.Length != 10)
+			if(result[0] != result.Length || result[1] != 0x16 || result.Length != BiasFlowSettingsDescriptorSize)
 				throw new Exception("Unexpected data returned from FinePointe NAM unit");
 
 			nasal = BitConverter.ToSingle(result, 2);
@@ -1216,7 +1216,7 @@ namespace Melvilor.Station.Driver
 		{
 			byte[] N = BitConverter.GetBytes(nasal);
 			byte[] T = BitConverter.GetBytes(thoracic);
-			byte[] data = { 10, 0x16, N[0], N[1], N[2], N[3], T[0], T[1], T[2], T[3] };
+			byte[] data = { BiasFlowSettingsDescriptorSize, 0x16, N[0], N[1], N[2], N[3], T[0], T[1], T[2], T[3] };
 
 			return this.ControlOut(0x4416, siteIndex, 0, data);
 		}
@@ -1433,7 +1433,7 @@ namespace Melvilor.Station.Driver
 		public bool SetChargeDuty(double percent)
 		{
 			UInt16 val = (UInt16)(percent * 10);
-			return this.ControlOut(0x4033, (int)val, 0);
+			return this.ControlOut(0x4033, val, 0);
 		}
 
 		public double GetChargeDuty()

@@ -506,18 +506,18 @@ namespace Melvilor.Station.Driver
 
         public bool SetAcknowledgeEnable(bool enable)
         {
-            return base.ControlOut((int)MakeSiteFeatureRequest(enable), (int)SiteFeature.AcknowledgeEnable, 0);
+            return base.ControlOut(MakeSiteFeatureRequest(enable), (int)SiteFeature.AcknowledgeEnable, 0);
         }
 
         public bool SetAcknowledgeSet(bool set)
         {
             // Inverted on purpose: setting the acknowledgement uses the clear request.
-            return base.ControlOut((int)MakeSiteFeatureRequest(!set), (int)SiteFeature.AcknowledgeSet, 0);
+            return base.ControlOut(MakeSiteFeatureRequest(!set), (int)SiteFeature.AcknowledgeSet, 0);
         }
 
         public bool SetTextMessage(int messageNumber, FinePointeRCTextMessageDescriptor msg)
         {
-            return ControlOut(0x4407, 0x20 << 8, (int)(UInt16)messageNumber, msg.ToBinary());
+            return ControlOut(0x4407, 0x20 << 8, (UInt16)messageNumber, msg.ToBinary());
         }
 
         public bool SetNebulizer(FinePointeRCNebulizerDescriptor desc)
@@ -541,12 +541,12 @@ namespace Melvilor.Station.Driver
             // index.
             breathCount = breathCount & 0x0f;
             breathCount <<= 8;
-            return ControlOut((int)MakeSiteFeatureRequest(true), (int)SiteFeature.ForceDeepBreaths, (int)(UInt16)breathCount);
+            return ControlOut(MakeSiteFeatureRequest(true), (int)SiteFeature.ForceDeepBreaths, (UInt16)breathCount);
         }
 
         public bool SetNebulizer(bool on)
         {
-            return ControlOut((int)MakeSiteFeatureRequest(on), (int)SiteFeature.Nebulizer, 0);
+            return ControlOut(MakeSiteFeatureRequest(on), (int)SiteFeature.Nebulizer, 0);
         }
 
         public FinePointeRCSiteStateDescriptor? GetSiteState()
@@ -565,17 +565,17 @@ namespace Melvilor.Station.Driver
 
         public bool SetVoltageMode(bool on)
         {
-            return ControlOut((int)MakeDeviceFeatureRequest(on), (int)DeviceFeature.VoltageMode, 0);
+            return ControlOut(MakeDeviceFeatureRequest(on), (int)DeviceFeature.VoltageMode, 0);
         }
 
         public bool SetCalibrator(bool run)
         {
-            return ControlOut((int)MakeSiteFeatureRequest(run), (int)SiteFeature.RunCalibrator, 0);
+            return ControlOut(MakeSiteFeatureRequest(run), (int)SiteFeature.RunCalibrator, 0);
         }
 
         public bool SetAcknowledgeCalibrator(bool good)
         {
-            return ControlOut((int)MakeSiteFeatureRequest(good), (int)SiteFeature.AcknowledgeCalibrator, 0);
+            return ControlOut(MakeSiteFeatureRequest(good), (int)SiteFeature.AcknowledgeCalibrator, 0);
         }
 
         public Int16? GetCalibratorStatus()
@@ -766,7 +766,7 @@ namespace Melvilor.Station.Driver
         {            
                 if (this.enableSyncID == true)
                 {
-                    return ControlOut(0x4099, (int)id, 0);
+                    return ControlOut(0x4099, id, 0);
                 }
             
             return true;

@@ -864,7 +864,7 @@ namespace Melvilor.Station.Driver
             private static byte SignalCalibrationSize = 110;
             public static SignalCalibrationDescriptor? Read(FinePointeTFOTDriver dev , UInt16 site)
             {
-                byte[] data = dev.ControlIn((int)Requests.GetSignalCalibration, 0 , (int)site , SignalCalibrationSize);
+                byte[] data = dev.ControlIn((int)Requests.GetSignalCalibration, 0 , site , SignalCalibrationSize);
 
                 if (data == null)
                 {
@@ -877,7 +877,7 @@ namespace Melvilor.Station.Driver
 
             public static SignalCalibrationDescriptor? ReadInterim(FinePointeTFOTDriver dev, UInt16 site)
             {
-                byte[] data = dev.ControlIn((int)Requests.GetSignalCalibration, 1, (int)site, SignalCalibrationSize);
+                byte[] data = dev.ControlIn((int)Requests.GetSignalCalibration, 1, site, SignalCalibrationSize);
 
                 if (data == null)
                 {
@@ -991,7 +991,7 @@ namespace Melvilor.Station.Driver
                 size = Convert.ToByte(Marshal.SizeOf(this));
                 descriptorType = (byte)tSignalCalibratorDescriptorType.ChamberCalibration;
 
-                return device.ControlOut((int)Requests.SetSignalCalibration, 0x00, (int)site, ToBinaryArray());
+                return device.ControlOut((int)Requests.SetSignalCalibration, 0x00, site, ToBinaryArray());
             }
 
             private static SignalCalibrationDescriptor? FromArray(byte[] data)
@@ -1182,8 +1182,8 @@ namespace Melvilor.Station.Driver
                 case Diagnostic.NackOut:
                     // NackOut sends a fixed diagnostic payload and reports 1 only on success. It
                     // does not read any value back.
-                    if (ControlOut((int)Requests.SetDiagnostics, 0x00, 0x01, new byte[] { 0x49, 0x03, 0x02, 0x06, (byte)0x02, 0x04 }))
-                        return (byte)(1);
+                    if (ControlOut((int)Requests.SetDiagnostics, 0x00, 0x01, new byte[] { 0x49, 0x03, 0x02, 0x06, 0x02, 0x04 }))
+                        return 1;
                     return null;
                 default:
                     return null;

@@ -481,9 +481,7 @@ namespace Melvilor.Station.Driver
 
         public float GetCalibratorVolume()
         {
-            const int length = 6;
-
-            var data = ControlIn((ushort) Requests.GetCalibratorInformation, 0, 0, length);
+            var data = ControlIn((ushort) Requests.GetCalibratorInformation, 0, 0, CalibratorVolumeDescriptorLength);
 
             return BitConverter.ToSingle(data, 2);
         }
@@ -492,7 +490,7 @@ namespace Melvilor.Station.Driver
         {
             var total = BitConverter.GetBytes(mlVolume);
 
-            byte[] data = new byte[] { 6, 0x20, total[0], total[1], total[2], total[3] };
+            byte[] data = new byte[] { CalibratorVolumeDescriptorLength, 0x20, total[0], total[1], total[2], total[3] };
 
             return ControlOut((ushort) Requests.SetCalibratorInformation, 0, 0, data);
         }
@@ -633,7 +631,7 @@ namespace Melvilor.Station.Driver
             // flow values, four blood pressure values and five pipe values.
             const int length = 62;
 
-            var data = ControlIn((ushort) Requests.GetSignalCalibration, (ushort) flags, (ushort) siteIndex, length);
+            var data = ControlIn((ushort) Requests.GetSignalCalibration, flags, (ushort) siteIndex, length);
             if (data == null)
                 return null;
 
@@ -706,12 +704,11 @@ namespace Melvilor.Station.Driver
 
         public void GetNebulizerSettings(int channel, out float volumeml, out float durationMins)
         {
-            const int length = 10;
-            var data = ControlIn((ushort) Requests.GetNebulizerSettings, 0, (ushort) channel, length);
+            var data = ControlIn((ushort) Requests.GetNebulizerSettings, 0, (ushort) channel, NebulizerSettingsDescriptorLength);
 
             // The reply must be exactly 10 bytes with type 0x25: volume at offset 2 and duration
             // at offset 6.
-            if (!(data != null && data.Length == length && data[0] == length && data[1] == 0x25))
+            if (!(data != null && data.Length == NebulizerSettingsDescriptorLength && data[0] == NebulizerSettingsDescriptorLength && data[1] == 0x25))
             {
                 throw new System.InvalidOperationException("Unexpected response from the FinePointe WBP hardware.");
             }
@@ -725,7 +722,7 @@ namespace Melvilor.Station.Driver
             var byteVolume = BitConverter.GetBytes(volumeml);
             var byteDuration = BitConverter.GetBytes(durationMins);
 
-            byte[] data = new byte[] { 10, 0x25,
+            byte[] data = new byte[] { NebulizerSettingsDescriptorLength, 0x25,
                       byteVolume[0], byteVolume[1], byteVolume[2], byteVolume[3],
                       byteDuration[0], byteDuration[1], byteDuration[2], byteDuration[3] };
 
@@ -807,16 +804,14 @@ namespace Melvilor.Station.Driver
         {
             var rate = BitConverter.GetBytes(mlPerMin);
 
-            byte[] data = new byte[] { 6, 0x27, rate[0], rate[1], rate[2], rate[3] };
+            byte[] data = new byte[] { BiasFlowDescriptorLength, 0x27, rate[0], rate[1], rate[2], rate[3] };
 
             return ControlOut((ushort) Requests.SetBiasFlowSettings, 0, (ushort) siteIndex, data);
         }
 
         public float GetBiasFlowRate(int siteIndex)
         {
-            const int findLength = 6;
-
-            byte[] data = ControlIn((ushort) Requests.GetBiasFlowSettings, 0, (ushort) siteIndex, findLength);
+            byte[] data = ControlIn((ushort) Requests.GetBiasFlowSettings, 0, (ushort) siteIndex, BiasFlowDescriptorLength);
 
             return BitConverter.ToSingle(data, 2);
         }
@@ -890,7 +885,7 @@ namespace Melvilor.Station.Driver
                 default: flags = 0; break;
             }
 
-            data = new byte[7] { 7, 0x29, b1[0], b1[1], b1[2], b1[3], flags };
+            data = new byte[] { RegulatorSettingsDescriptorLength, 0x29, b1[0], b1[1], b1[2], b1[3], flags };
 
             return ControlOut((ushort) Requests.SetRegulatorSettings, 0, 0, data);
 
@@ -899,14 +894,13 @@ namespace Melvilor.Station.Driver
 
         public RegulatorSettings GetRegulatorSettings()
         {
-            const int length = 7;
-            var data = ControlIn((ushort) Requests.GetRegulatorSettings, 0, 0, length);
+            var data = ControlIn((ushort) Requests.GetRegulatorSettings, 0, 0, RegulatorSettingsDescriptorLength);
             if (data == null)
                 return null;
 
             // The reply must carry length 7 and type 0x29. Byte 6 holds the mode code and offset 2
             // holds the target pressure.
-            if (data[0] != 7 || data[1] != 0x29)
+            if (data[0] != RegulatorSettingsDescriptorLength || data[1] != 0x29)
             {
                 throw new System.InvalidOperationException("Unexpected result from FinePointe WBP device.");
             }
@@ -2171,9 +2165,9 @@ namespace Melvilor.Station.Driver
 
                 this._speciesCode = data[3];
 
-                this._boxFlowSamplePeriod = TimeSpan.FromMilliseconds((Double)data[4]);
+                this._boxFlowSamplePeriod = TimeSpan.FromMilliseconds(data[4]);
 
-                this._bpBiopotentialSamplePeriod = TimeSpan.FromMilliseconds((Double)data[5]);
+                this._bpBiopotentialSamplePeriod = TimeSpan.FromMilliseconds(data[5]);
             }
 
             public SystemInformation(int siteCapacity, int speciesCode, TimeSpan boxFlowSamplePeriod, TimeSpan bloodPressureSamplePeriod)
@@ -2220,8 +2214,8 @@ namespace Melvilor.Station.Driver
             internal byte[] GetBytes()
             {
                 return new byte[] {
-                    (byte)SystemInformation.ByteLength, // length
-                    (byte)0x28, // type
+                    SystemInformation.ByteLength, // length
+                    0x28, // type
                     (byte)this._siteCapacity, (byte)this._speciesCode, 
                     (byte)this._boxFlowSamplePeriod.TotalMilliseconds, 
                     (byte)this._bpBiopotentialSamplePeriod.TotalMilliseconds

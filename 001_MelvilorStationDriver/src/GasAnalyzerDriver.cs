@@ -40,8 +40,8 @@ namespace Melvilor.Station.Driver
 
 			public ReadingDescriptor(float o2, float co2, float pressure, float temperature, float humidity, byte inputvalue, byte seq)
 			{
-				size = (byte)24;
-				type = (byte)22;
+				size = 24;
+				type = 22;
 				O2Percent = o2;
 				CO2Percent = co2;
 				Pressure = pressure;

@@ -64,7 +64,7 @@ namespace Melvilor.Station.Driver
                     if (lower >= 0x4000)
                     {
                         if (pp == 0)
-                            yield return (uint)(0x3E8000 + (lower - 0x4000));
+                            yield return 0x3E8000 + (lower - 0x4000);
                     }
                 }
                 else
@@ -74,7 +74,7 @@ namespace Melvilor.Station.Driver
                     if (lower >= 0xC000)
                     {
                         if (pp == 0)
-                            yield return (uint)(0x3F8000 + (lower - 0xC000));
+                            yield return 0x3F8000 + (lower - 0xC000);
                     }
                     else
                     {
@@ -82,9 +82,9 @@ namespace Melvilor.Station.Driver
                         // 0x3E maps back to the unpaged window. For example, 0x3F8010 gives
                         // 0xC010.
                         if (pp == 0x3F)
-                            yield return (uint)(0xC000 + (lower - 0x8000));
+                            yield return 0xC000 + (lower - 0x8000);
                         else if (pp == 0x3E)
-                            yield return (uint)(0x4000 + (lower - 0x8000));
+                            yield return 0x4000 + (lower - 0x8000);
                     }
                 }
 
@@ -107,7 +107,7 @@ namespace Melvilor.Station.Driver
                     if (lower >= 0x4000)
                     {
                         if (pp == 0)
-                            yield return (uint)(0xFD8000 + (lower - 0x4000));
+                            yield return 0xFD8000 + (lower - 0x4000);
                     }
                 }
                 else
@@ -115,16 +115,16 @@ namespace Melvilor.Station.Driver
                     if (lower >= 0xC000)
                     {
                         if (pp == 0)
-                            yield return (uint)(0xFF8000 + (lower - 0xC000));
+                            yield return 0xFF8000 + (lower - 0xC000);
                     }
                     else
                     {
                         // The reverse mapping for pages 0xFF and 0xFD. For example, 0xFD8123 gives
                         // 0x4123.
                         if (pp == 0xFF)
-                            yield return (uint)(0xC000 + (lower - 0x8000));
+                            yield return 0xC000 + (lower - 0x8000);
                         else if (pp == 0xFD)
-                            yield return (uint)(0x4000 + (lower - 0x8000));
+                            yield return 0x4000 + (lower - 0x8000);
                     }
                 }
 

@@ -1043,10 +1043,8 @@ namespace Melvilor.Station.Driver
 
 			this.currentSyncID = 0;
 			// Sync IDs cycle from 10 through 100 and then wrap back to 10, so 0 is never sent and
-			// can serve as "no sync pending". The starting value happens to equal
-			// NebulizerSettingsDescriptorLength (10), which is why that constant is used here
-			// rather than a literal.
-			this.nextSyncID = NebulizerSettingsDescriptorLength;
+			// can serve as "no sync pending".
+			this.nextSyncID = 10;
 			this.nextSequenceNumber = 0;
 			this.syncTimeSource = syncTimeSource;
 			this.nextLoopBackTest = Environment.TickCount;
@@ -1121,7 +1119,7 @@ namespace Melvilor.Station.Driver
 					this.currentSyncID = this.nextSyncID;
 					++this.nextSyncID;
 					if (this.nextSyncID > 100)
-						this.nextSyncID = NebulizerSettingsDescriptorLength;
+						this.nextSyncID = 10;
 					// The time source is read before and after the control transfer. The sync is
 					// kept only if the transfer took no more than SynchronizationTolerance (1 ms),
 					// so timeSent is at most 1 ms off from when the device received the ID.
@@ -1428,7 +1426,7 @@ namespace Melvilor.Station.Driver
 		/// <returns></returns>
 		public bool BeginCalibration()
 		{
-			if (this.ControlOut((ushort)Requests.SignalCalibrationControl, (int)1, 0))
+			if (this.ControlOut((ushort)Requests.SignalCalibrationControl, 1, 0))
 			{
 				return true;
 			}
@@ -1441,7 +1439,7 @@ namespace Melvilor.Station.Driver
 		/// <returns></returns>
 		public bool BeginPortCalibration()
 		{
-			if (this.ControlOut((ushort)Requests.SignalCalibrationControl, (int)1, (int)1))
+			if (this.ControlOut((ushort)Requests.SignalCalibrationControl, 1, 1))
 			{
 				return true;
 			}
@@ -1465,10 +1463,9 @@ namespace Melvilor.Station.Driver
 		public bool SaveCalibration(DateTime currentDate)
 		{
 			// DateTime.ToBinary keeps the Kind, so GetPortCalibration can restore the date exactly
-			// with FromBinary. The 10-byte length equals NebulizerSettingsDescriptorLength only by
-			// coincidence.
+			// with FromBinary.
 			byte[] dateData = BitConverter.GetBytes(currentDate.ToBinary());
-			byte[] calData = { NebulizerSettingsDescriptorLength, 0x22, dateData[0], dateData[1], dateData[2], dateData[3],
+			byte[] calData = { 10, 0x22, dateData[0], dateData[1], dateData[2], dateData[3],
 				dateData[4], dateData[5], dateData[6], dateData[7]};
 			return this.ControlOut((ushort)Requests.EndSignalCalibration, 0, 0, calData);
 		}
@@ -1512,9 +1509,8 @@ namespace Melvilor.Station.Driver
 				throw new Exception("Unexpected data returned from FinePointe Tower unit");
 
 			DateTime calDate = DateTime.FromBinary(BitConverter.ToInt64(calData, 2));
-			// The port number sits at byte 10, just after the date. The constant is used here only
-			// because its value is 10.
-			int offset = NebulizerSettingsDescriptorLength;
+			// The port number sits at byte 10, just after the date.
+			int offset = 10;
 			int portNumber = calData[offset++];
 			float v1 = BitConverter.ToSingle(calData, offset);
 			offset += 4;
@@ -1807,9 +1803,7 @@ namespace Melvilor.Station.Driver
 				return false;
 			inFlowLperMin = BitConverter.ToSingle(dataIn, 2);
 			outFlowLperMin = BitConverter.ToSingle(dataIn, 6);
-			// Offset 10 holds the third float. The nebulizer constant is used only because its
-			// value is 10.
-			outPressurecmH2O = BitConverter.ToSingle(dataIn, NebulizerSettingsDescriptorLength);
+			outPressurecmH2O = BitConverter.ToSingle(dataIn, 10);
 			return true;
 		}
 
@@ -1856,7 +1850,7 @@ namespace Melvilor.Station.Driver
 				return false;
 			inFlowLperMin = BitConverter.ToSingle(dataIn, 2);
 			secondaryFlowLperMin = BitConverter.ToSingle(dataIn, 6);
-			outPressurecmH2O = BitConverter.ToSingle(dataIn, NebulizerSettingsDescriptorLength);
+			outPressurecmH2O = BitConverter.ToSingle(dataIn, 10);
 			return true;
 		}
 
@@ -1909,10 +1903,10 @@ namespace Melvilor.Station.Driver
 		/// <returns></returns>
 		public RegulatorSettings GetRegulatorSettings()
 		{
-			byte[] regData = this.ControlIn((ushort)Requests.GetRegulatorSettings, 0, 0, 7);
+			byte[] regData = this.ControlIn((ushort)Requests.GetRegulatorSettings, 0, 0, RegulatorSettingsDescriptorLength);
 			if (regData == null)
 				return null;
-			if (regData[0] != 7 || regData[1] != 0x29) {
+			if (regData[0] != RegulatorSettingsDescriptorLength || regData[1] != 0x29) {
 				throw new InvalidOperationException("Unexpected result from FinePointe Tower device.");
 			}
 

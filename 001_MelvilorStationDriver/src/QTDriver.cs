@@ -193,7 +193,7 @@ namespace Melvilor.Station.Driver
         {
             // Reply layout: byte 0 is the length (26), byte 1 is the type 0x23, bytes 2..9 are the
             // date, then four floats v1, u1, v2, u2.
-            byte[] buffer = ControlIn((ushort)Requests.GetSignalCalibration, (ushort)0, (ushort)leadIndex, 26);
+            byte[] buffer = ControlIn((ushort)Requests.GetSignalCalibration, 0, (ushort)leadIndex, 26);
             if (buffer == null)
                 return null;
 
@@ -537,12 +537,12 @@ namespace Melvilor.Station.Driver
 
         private bool SendSyncID(byte id)
         {
-            return ControlOut((ushort)Requests.SetSyncID, (ushort)id, (ushort)0);
+            return ControlOut((ushort)Requests.SetSyncID, id, 0);
         }
 
         public byte ReadBits()
         {
-            byte[] buffer = ControlIn((ushort)Requests.GetBits, (ushort)0, (ushort)0, 1);
+            byte[] buffer = ControlIn((ushort)Requests.GetBits, 0, 0, 1);
             if (buffer == null || buffer.Length != 1)
                 throw new InvalidOperationException("Unexpected response from the QT hardware.");
 
@@ -552,12 +552,12 @@ namespace Melvilor.Station.Driver
 
         public bool WriteBits(byte bits)
         {
-            return this.ControlOut((ushort)Requests.SetBits, (ushort)bits, (ushort)0);
+            return this.ControlOut((ushort)Requests.SetBits, bits, 0);
         }
 
         public float GetNebulizerEfficiency(int channel)
         {
-            byte[] buffer = ControlIn((ushort)Requests.GetNebulizerEfficiency, (ushort)0, (ushort)channel, 6);
+            byte[] buffer = ControlIn((ushort)Requests.GetNebulizerEfficiency, 0, (ushort)channel, 6);
             // A valid reply is 6 bytes: the length byte, type 0x26, and one float.
             if (buffer == null || buffer.Length != buffer[0] || buffer[1] != 0x26)
             {
@@ -575,12 +575,12 @@ namespace Melvilor.Station.Driver
                 efficiency[0], efficiency[1], efficiency[2], efficiency[3]
             };
 
-            return ControlOut((ushort)Requests.SetNebulizerEfficiency, (ushort)0, (ushort)channel, bytes);
+            return ControlOut((ushort)Requests.SetNebulizerEfficiency, 0, (ushort)channel, bytes);
         }
 
         public void GetNebulizerSettings(int channel, out float volumeml, out float durationMins)
         {
-            byte[] buffer = ControlIn((ushort)Requests.GetNebulizerSettings, (ushort)0, (ushort)channel, 10);
+            byte[] buffer = ControlIn((ushort)Requests.GetNebulizerSettings, 0, (ushort)channel, 10);
             // A valid reply is 10 bytes: the length byte, type 0x25, volume, then duration.
             if (buffer == null || buffer.Length != 10 || buffer[0] != 10 || buffer[1] != 0x25)
             {
@@ -601,7 +601,7 @@ namespace Melvilor.Station.Driver
                 duration[0], duration[1], duration[2], duration[3]
             };
 
-            return ControlOut((ushort)Requests.SetNebulizerSettings, (ushort)0, (ushort)channel, bytes);
+            return ControlOut((ushort)Requests.SetNebulizerSettings, 0, (ushort)channel, bytes);
         }
 
         /// <summary>

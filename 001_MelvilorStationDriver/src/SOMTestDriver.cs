@@ -277,8 +277,8 @@ namespace Melvilor.Station.Driver
 				throw new Exception("Unexpected data returned from Advanced Bias Flow unit");
 			DateTime calDate = DateTime.FromBinary(BitConverter.ToInt64(data, 2));
 			// Per-signal data begins after the length byte, the ID byte and the 8 byte date, which
-			// is offset 10; the constant is reused here only because its value is 10.
-			int offset = CalibratorInformationDescriptorLength;
+			// is offset 10.
+			int offset = 10;
 			// Each signal takes 7 floats of 4 bytes, so 4 flow channels plus pressure use 5 x 28 =
 			// 140 bytes, and 10 + 140 = 150 matches CalibrationDescriptorSize.
 			SignalCalibration[] flow = new SignalCalibration[MaximumChannels];
@@ -512,7 +512,7 @@ namespace Melvilor.Station.Driver
 			currentSyncID = 0;
 			// Sync IDs cycle from 10 to 100, so 0 can stay reserved to mean that no sync packet is
 			// outstanding.
-			nextSyncID = CalibratorInformationDescriptorLength;
+			nextSyncID = 10;
 			nextSequenceNumber = 0;
 			this.syncTimeSource = syncTimeSource;
 			// Setting this to the current tick makes the first service pass send a sync packet
@@ -528,13 +528,13 @@ namespace Melvilor.Station.Driver
 			if (streamBlocks == null)
 			{
 				/// Preinitialize and constantly reuse the same block buffers to avoid reallocating every read cycle.
-				streamBlocks = new AsyncReadWinUsbPipe.Block[CalibratorInformationDescriptorLength];
+				streamBlocks = new AsyncReadWinUsbPipe.Block[10];
 				for (int i = 0; i < streamBlocks.Length; i++)
 					streamBlocks[i] = new AsyncReadWinUsbPipe.Block(25 * 10);		/// Each block holds 10 messages of 25 bytes.
 			}
 			// With 10 blocks this gives 10 x 10 x 2 = 200 bytes per read request, so the 20 byte
 			// floor only matters if the block count changes.
-			UInt32 readLength = (UInt32)(CalibratorInformationDescriptorLength * streamBlocks.Length * 2);
+			UInt32 readLength = (UInt32)(10 * streamBlocks.Length * 2);
 			if (readLength < 20)
 				readLength = 20;
 			lock (pipeSyncRoot)
@@ -639,7 +639,7 @@ namespace Melvilor.Station.Driver
 					nextSyncID++;
 					// IDs run from 10 to 100 and then wrap back to 10.
 					if (nextSyncID > 100)
-						nextSyncID = CalibratorInformationDescriptorLength;
+						nextSyncID = 10;
 
 					// Host time is taken both before and after the control transfer; the sync is
 					// kept only if the two readings are within 1 ms of each other, so the send

@@ -744,7 +744,7 @@ namespace Melvilor.Station.Driver
 		{
 			return ControlOut(
 				0x4099,
-				(int)id,
+				id,
 				0);
 		}
 
@@ -754,8 +754,8 @@ namespace Melvilor.Station.Driver
 			// The state travels in the setup value and the device ID in the index.
 			return ControlOut(
 				0x4040,
-				(int)state,
-				(int)((byte)device));
+				state,
+				(byte)device);
 		}
 
 

@@ -329,7 +329,7 @@ namespace Melvilor.Station.Driver
 		/// </summary>
 		private bool SendSyncID(byte id)
 		{
-			return ControlOut((UInt16)Requests.SetSyncID, (int)id, 0);
+			return ControlOut((UInt16)Requests.SetSyncID, id, 0);
 		}
       #endregion
 
@@ -656,7 +656,7 @@ namespace Melvilor.Station.Driver
 		{
 			// The byte is sent unchanged in the Value field, so 0 selects the full output and a
 			// nonzero value is passed through to the device as given.
-			return ControlOut((ushort)Requests.SetForcingFunctionAttenuation, (int)attenuation, 0);
+			return ControlOut((ushort)Requests.SetForcingFunctionAttenuation, attenuation, 0);
 		}
       #endregion
    }

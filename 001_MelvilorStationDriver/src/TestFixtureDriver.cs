@@ -473,7 +473,7 @@ namespace Melvilor.Station.Driver
 
 		private bool SendSyncID(byte id)
 		{
-			return ControlOut ((int)TestFixtureDriver.Requests.SetSyncIDRequest, (int)id, 0);
+			return ControlOut ((int)TestFixtureDriver.Requests.SetSyncIDRequest, id, 0);
 		}
 
 
@@ -493,7 +493,7 @@ namespace Melvilor.Station.Driver
 		public float GetCalibratorVolume()
 		{
 			// Reply: length byte, report ID byte, then the float volume at offset 2.
-			byte[] buffer = ControlIn ((int)TestFixtureDriver.Requests.GetCalibratorInformation, 0, 0, 6);
+			byte[] buffer = ControlIn ((int)TestFixtureDriver.Requests.GetCalibratorInformation, 0, 0, CalibratorVolumeDescriptorLength);
 			return BitConverter.ToSingle(buffer, 2);
 		}
 
@@ -501,7 +501,7 @@ namespace Melvilor.Station.Driver
 		{
 			byte[] valueBytes = BitConverter.GetBytes(mlVolume);
 			// Packet: length 6, report ID 0x20, then the float volume in host byte order.
-			byte[] contents = new byte[6]{6,0x20, valueBytes[0], valueBytes[1],  valueBytes[2],  valueBytes[3]};
+			byte[] contents = new byte[]{CalibratorVolumeDescriptorLength,0x20, valueBytes[0], valueBytes[1],  valueBytes[2],  valueBytes[3]};
 			return ControlOut((int)Requests.SetCalibratorInformation, 0, 0, contents);
 		}
 
@@ -730,8 +730,8 @@ namespace Melvilor.Station.Driver
 
 		public void GetNebulizerSettings(int channel, out float volumeml, out float durationMins)
 		{
-			byte[] results = ControlIn((int)Requests.GetNebulizerSettings, 0, channel, 10);
-			if( results == null || results.Length != 10 || results[0] != 10 || results[1] != '%')
+			byte[] results = ControlIn((int)Requests.GetNebulizerSettings, 0, channel, NebulizerSettingsDescriptorLength);
+			if( results == null || results.Length != NebulizerSettingsDescriptorLength || results[0] != NebulizerSettingsDescriptorLength || results[1] != '%')
 			{
 				throw new InvalidOperationException("Unexpected response from the TestFixture hardware.");
 			}
@@ -744,7 +744,7 @@ namespace Melvilor.Station.Driver
 			byte[] volBytes = BitConverter.GetBytes(volumeml);
 			byte[] minBytes = BitConverter.GetBytes(durationMins);
 			// Packet: length 10, report ID 37 ('%'), then the volume float and the duration float.
-			byte[] contents = new byte[10] { 10, 37, volBytes[0], volBytes[1], volBytes[2], volBytes[3], minBytes[0], minBytes[1], minBytes[2], minBytes[3] };
+			byte[] contents = new byte[] { NebulizerSettingsDescriptorLength, 37, volBytes[0], volBytes[1], volBytes[2], volBytes[3], minBytes[0], minBytes[1], minBytes[2], minBytes[3] };
 			return ControlOut((int)Requests.SetNebulizerSettings, 0, channel, contents);
 		}
 
@@ -777,8 +777,8 @@ namespace Melvilor.Station.Driver
 
 			// The packet is 98 bytes: length, report ID 38, 48 bytes for the upper line and 48 for
 			// the lower.
-			byte[] contents = new byte[98];
-			contents[0] = 98;
+			byte[] contents = new byte[SetDisplayPageDescriptorLength];
+			contents[0] = SetDisplayPageDescriptorLength;
 			contents[1] = 38;
 			Array.Copy(upperBytes, 0, contents, 2, upperBytes.Length);
 			Array.Copy(lowerBytes, 0, contents, 2 + upperBytes.Length, lowerBytes.Length);
@@ -812,13 +812,13 @@ namespace Melvilor.Station.Driver
 		public bool SetBiasFlowRate (int siteIndex, float mlPerMin)
 		{
 			byte[] flowBytes = BitConverter.GetBytes(mlPerMin);
-			byte[] contents = new byte[] {6, 39, flowBytes[0], flowBytes[1], flowBytes[2], flowBytes[3]};
+			byte[] contents = new byte[] {BiasFlowDescriptorLength, 39, flowBytes[0], flowBytes[1], flowBytes[2], flowBytes[3]};
 			return ControlOut((int)Requests.SetBiasFlowSettings, 0, siteIndex, contents);
 		}
 
 		public float GetBiasFlowRate(int siteIndex)
 		{
-			byte[] data = ControlIn((int)Requests.GetBiasFlowSettings, 0, siteIndex, 6);
+			byte[] data = ControlIn((int)Requests.GetBiasFlowSettings, 0, siteIndex, BiasFlowDescriptorLength);
 			return BitConverter.ToSingle(data, 2);
 		}
 
@@ -1045,16 +1045,16 @@ namespace Melvilor.Station.Driver
 			}
 			// Packet: length 7, report ID 41 (0x29), the float target pressure, then the mode
 			// byte.
-			byte[] messageBytes = new byte[7] {7, 41, pressureBytes[0], pressureBytes[1], pressureBytes[2], pressureBytes[3], modeByte};
+			byte[] messageBytes = new byte[] {RegulatorSettingsDescriptorLength, 41, pressureBytes[0], pressureBytes[1], pressureBytes[2], pressureBytes[3], modeByte};
 			return ControlOut((int)Requests.SetRegulatorSettings, 0, 0, messageBytes);
 		}
 
 		public RegulatorSettings GetRegulatorSettings()
 		{
-			byte[] settings = ControlIn((int)Requests.GetRegulatorSettings, 0, 0, 7);
+			byte[] settings = ControlIn((int)Requests.GetRegulatorSettings, 0, 0, RegulatorSettingsDescriptorLength);
 			if (settings == null)
 				return null;
-			if (settings[0] != 7 || settings[1] != 0x29)
+			if (settings[0] != RegulatorSettingsDescriptorLength || settings[1] != 0x29)
 			{
 				throw new InvalidOperationException("Unexpected result from TestFixture device.");
 			}
@@ -1616,7 +1616,7 @@ namespace Melvilor.Station.Driver
 					Debug.Assert(bufferData.Length >= ByteSize + offset);
 					_boxFlow = new float[MaximumSites];
 					_sequence = (byte)(bufferData[offset++] & 0x1fu);
-					_syncId = (byte)(bufferData[offset++]);
+					_syncId = bufferData[offset++];
 
 
 					for (int i = 0; i < MaximumSites; i++)
@@ -1684,7 +1684,7 @@ namespace Melvilor.Station.Driver
 					Debug.Assert(bufferData.Length >= ByteSize + offset);
 					_bloodPressure = new float[MaximumSites];
 					_sequence = (byte)(bufferData[offset++] & 0x1fu);
-					_syncId = (byte)(bufferData[offset++]);
+					_syncId = bufferData[offset++];
 					for (int i = 0; i < MaximumSites; i++)
 					{
 						_bloodPressure[i] = BitConverter.ToSingle(bufferData, offset);

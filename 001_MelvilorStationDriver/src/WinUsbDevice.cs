@@ -391,7 +391,7 @@ namespace Melvilor.Station.Driver
                 r = WinUsb_ControlTransfer(winUsbHandle,
                     packet,
                     controlDataBuffer,
-                    (UInt32)packet.Length,
+                    packet.Length,
                     out transferred,
                     IntPtr.Zero);
 
@@ -434,7 +434,7 @@ namespace Melvilor.Station.Driver
                 r = WinUsb_ControlTransfer(winUsbHandle,
                     packet,
                     controlDataBuffer,
-                    (UInt32)packet.Length,
+                    packet.Length,
                     out transferred,
                     IntPtr.Zero);
 
@@ -507,7 +507,7 @@ namespace Melvilor.Station.Driver
                 r = WinUsb_ControlTransfer(winUsbHandle,
                     packet,
                     buffer,
-                    (UInt32)packet.Length,
+                    packet.Length,
                     out transferred,
                     IntPtr.Zero);
 
@@ -548,7 +548,7 @@ namespace Melvilor.Station.Driver
                     winUsbHandle, 
                     packet,
                     controlDataBuffer,
-                    (UInt32)packet.Length,
+                    packet.Length,
                     out transferred,
                     IntPtr.Zero);
 
@@ -677,7 +677,7 @@ namespace Melvilor.Station.Driver
                 r = WinUsb_ControlTransfer(winUsbHandle,
                     packet,
                     controlDataBuffer,
-                    (UInt32)packet.Length,
+                    packet.Length,
                     out lengthTransferred,
                     IntPtr.Zero);
 

@@ -177,8 +177,7 @@ namespace Melvilor.Station.Driver.BootLoaderV1
             }
             set
             {
-                DateTime val = (DateTime)value;
-                int year = val.Year;
+                int year = value.Year;
                 // Mirrors the getter: the tens and units of the year go in bits 28 and 24, the
                 // thousands and hundreds in bits 20 and 16.
                 wFlashDate = (UInt32)(
@@ -188,13 +187,13 @@ namespace Melvilor.Station.Driver.BootLoaderV1
                     ((year) % 10 << 24)
                 );
 
-                int month = val.Month;
+                int month = value.Month;
                 wFlashDate += (UInt32)(
                     ((month / 10 % 10) << 12) +
                     ((month) % 10 << 8)
                 );
 
-                int day = val.Day;
+                int day = value.Day;
                 wFlashDate += (UInt32)(
                     (day / 10 % 10 << 4) +
                     ((day) % 10)

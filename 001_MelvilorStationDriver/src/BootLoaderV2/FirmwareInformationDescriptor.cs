@@ -112,7 +112,7 @@ namespace Melvilor.Station.Driver.BootLoaderV2
 
                     // Descriptor 
                     bw.Write((byte)FirmwareInformationDescriptor.Size);
-                    bw.Write((byte)DescriptorType);
+                    bw.Write(DescriptorType);
 
                     // Firmware Version
                     bw.Write(HardwareInformation.GetBcdVersion(firmwareVersion));
