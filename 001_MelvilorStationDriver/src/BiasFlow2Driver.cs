@@ -709,7 +709,7 @@ namespace Melvilor.Station.Driver
 
             // From here on the service thread calls OnServiceDriver whenever ServiceWaitHandle is
             // signalled.
-            WinUsbDevice.AddToServceThread(this);
+            WinUsbDevice.AddToServiceThread(this);
             return true;
         }
 

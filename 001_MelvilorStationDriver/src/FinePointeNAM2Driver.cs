@@ -224,27 +224,26 @@ namespace Melvilor.Station.Driver
 				if (data[0] != data.Length || data.Length != BiasFlowCalibrationMaxDescriptorSize) throw new Exception("Unexpected data returned from FinePointe NAM unit");
 
 				int offset = 2;
-				float q0O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q1O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q2O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q3O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q4O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q5O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q6O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				float q7O2A = BitConverter.ToSingle(data, offset); offset += 4;
-				// The q6 and q5 coefficients go into the constructor in swapped positions, so
-				// their order must be kept.
-				PipeFlowCalibration o2A = new PipeFlowCalibration(q0O2A, q1O2A, q2O2A, q3O2A, q4O2A, q6O2A, q5O2A, q7O2A);
+				float zeroPressureVoltageO2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float deltaVoltage1O2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float flow1O2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float deltaVoltage2O2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float flow2O2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float maxVoltageO2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float minVoltageO2A = BitConverter.ToSingle(data, offset); offset += 4;
+				float quantVoltageO2A = BitConverter.ToSingle(data, offset); offset += 4;
+				// The descriptor holds the maximum voltage before the minimum.
+				PipeFlowCalibration o2A = new PipeFlowCalibration(zeroPressureVoltageO2A, deltaVoltage1O2A, flow1O2A, deltaVoltage2O2A, flow2O2A, minVoltageO2A, maxVoltageO2A, quantVoltageO2A);
 
-				float q0O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q1O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q2O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q3O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q4O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q5O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q6O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				float q7O2B = BitConverter.ToSingle(data, offset); offset += 4;
-				PipeFlowCalibration o2B = new PipeFlowCalibration(q0O2B, q1O2B, q2O2B, q3O2B, q4O2B, q6O2B, q5O2B, q7O2B);
+				float zeroPressureVoltageO2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float deltaVoltage1O2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float flow1O2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float deltaVoltage2O2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float flow2O2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float maxVoltageO2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float minVoltageO2B = BitConverter.ToSingle(data, offset); offset += 4;
+				float quantVoltageO2B = BitConverter.ToSingle(data, offset); offset += 4;
+				PipeFlowCalibration o2B = new PipeFlowCalibration(zeroPressureVoltageO2B, deltaVoltage1O2B, flow1O2B, deltaVoltage2O2B, flow2O2B, minVoltageO2B, maxVoltageO2B, quantVoltageO2B);
 
 				// Rev 1.1b fills only the pipe-flow pair, again B before A.
 				return new SiteBiasFlowCalibration(null, null, o2B, o2A);

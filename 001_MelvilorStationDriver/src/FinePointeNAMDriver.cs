@@ -799,7 +799,7 @@ namespace Melvilor.Station.Driver
 					this.streamBlocks);
 			}
 
-			WinUsbDevice.AddToServceThread(this);
+			WinUsbDevice.AddToServiceThread(this);
 
 			return true;
 		}

@@ -710,7 +710,7 @@ namespace Melvilor.Station.Driver
                 this.pipe = new AsyncReadWinUsbPipe(this, hPipe, 0x01, 0, PipeType.Interrupt, PipePolicy.RawIO, size, this.streamBlocks);
             }
 
-            AddToServceThread(this);
+            AddToServiceThread(this);
 
             return true;
         }

@@ -182,7 +182,7 @@ namespace Melvilor.Station.Driver
                 pipe = new AsyncReadWinUsbPipe(this, hdev, 1, 0, PipeType.Interrupt, PipePolicy.RawIO, numBlocks, streamBlocks);
             }           
 
-            AddToServceThread(this);
+            AddToServiceThread(this);
 
             return true;
         }

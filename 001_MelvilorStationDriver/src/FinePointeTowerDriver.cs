@@ -1079,7 +1079,7 @@ namespace Melvilor.Station.Driver
 
 			// OnServiceDriver then runs on the shared service thread whenever ServiceWaitHandle is
 			// signalled.
-			WinUsbDevice.AddToServceThread(this);
+			WinUsbDevice.AddToServiceThread(this);
 
 			return true;
 		}

@@ -251,7 +251,7 @@ namespace Melvilor.Station.Driver {
 
             // Registering with the service thread makes OnServiceDriver run whenever
             // ServiceWaitHandle is signalled.
-            WinUsbDevice.AddToServceThread(this);
+            WinUsbDevice.AddToServiceThread(this);
 
             #endregion
 

@@ -172,7 +172,7 @@ namespace Melvilor.Station.Driver
 
             // Registration comes last, so the service thread never sees this driver before the
             // pipe exists.
-            AddToServceThread(this);
+            AddToServiceThread(this);
 
             return true;
         }

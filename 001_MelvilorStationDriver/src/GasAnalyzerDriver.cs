@@ -388,7 +388,7 @@ namespace Melvilor.Station.Driver
             
 			// The service thread waits on ServiceWaitHandle and calls OnServiceDriver as each
 			// block arrives.
-			AddToServceThread (this);
+			AddToServiceThread (this);
             
 			return true;
 		}

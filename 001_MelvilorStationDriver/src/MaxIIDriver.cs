@@ -498,7 +498,7 @@ namespace Melvilor.Station.Driver
                 return false;
             }
 
-            AddToServceThread(this);
+            AddToServiceThread(this);
             return true;
         }
 

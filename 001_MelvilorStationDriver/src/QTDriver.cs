@@ -796,7 +796,7 @@ namespace Melvilor.Station.Driver
 
             // The pipe is created before the driver joins the service thread, because
             // ServiceWaitHandle and OnServiceDriver return early while pipe is null.
-            WinUsbDevice.AddToServceThread(this);
+            WinUsbDevice.AddToServiceThread(this);
             return true;
         }
 

@@ -1095,7 +1095,7 @@ namespace Melvilor.Station.Driver
 					                                pipeBufferSize,	streamBlocks);
 				}
 
-				AddToServceThread(this);
+				AddToServiceThread(this);
 
 				return true;
 			}

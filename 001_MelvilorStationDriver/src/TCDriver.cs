@@ -131,7 +131,7 @@ namespace Melvilor.Station.Driver
 			}
 			// From here on the service thread waits on ServiceWaitHandle and calls OnServiceDriver
 			// for each filled block.
-			AddToServceThread(this);
+			AddToServiceThread(this);
 			return true;
 		}
 

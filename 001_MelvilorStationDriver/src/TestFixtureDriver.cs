@@ -194,7 +194,7 @@ namespace Melvilor.Station.Driver
 												 bufferSize,
 												 _streamBlocks);
 			}
-			AddToServceThread(this);
+			AddToServiceThread(this);
 			return true;
 		}
 

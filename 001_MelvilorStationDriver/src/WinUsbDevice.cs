@@ -16,7 +16,7 @@ namespace Melvilor.Station.Driver
 
         private static object serviceThreadSyncRoot = new Object();
         private static DriverServiceManager serviceThreadManager = null;
-        #region IDisposable Members Members
+        #region IDisposable Members
         /// <summary>
         /// SuppressFinalize comes first, so the finalizer never runs a second Dispose(false) after
         /// this one.
@@ -1422,7 +1422,7 @@ namespace Melvilor.Station.Driver
         {
         }
 
-        protected static void AddToServceThread(WinUsbDevice driver)
+        protected static void AddToServiceThread(WinUsbDevice driver)
         {
             lock (serviceThreadSyncRoot)
             {
@@ -1441,7 +1441,7 @@ namespace Melvilor.Station.Driver
                     return;
 
                 // A false result means this manager has quit. Dropping it lets the next
-                // AddToServceThread create a new manager with a fresh thread.
+                // AddToServiceThread create a new manager with a fresh thread.
                 if (!serviceThreadManager.Remove(driver))
                     serviceThreadManager = null;
             }
