@@ -70,7 +70,7 @@ namespace WFlash {
 
             if (dataBlock[1] == 4 || dataBlock[1] == 3) {
                 BootLoaderV1.FirmwareInformationDescriptor descriptor = new BootLoaderV1.FirmwareInformationDescriptor(dataBlock, 0);
-                return new FirmwareInformation(descriptor.FirmwareVersion, descriptor.FlashDate, (uint)descriptor.StartAddress);
+                return new FirmwareInformation(descriptor.FirmwareVersion, descriptor.FlashDate, descriptor.StartAddress);
             } else {
                 if (!BootLoaderV2.FirmwareInformationDescriptor.IsInvalid(dataBlock)) {
                     BootLoaderV2.FirmwareInformationDescriptor descriptor = new BootLoaderV2.FirmwareInformationDescriptor(dataBlock, 0);

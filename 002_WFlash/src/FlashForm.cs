@@ -235,11 +235,9 @@ namespace WFlash
                     byte[] firmwareInformation = file.GetFirmwareInformationData(boot.Processor, boot.FirmwareInformationAddress);
 
                     flashWorker.ReportProgress(10, "Processing firmware file...");
-                    SRecord vectors = null;
-
                     // Vectors are written separately, after all the other blocks, and only once
                     // the block loop has finished.
-                    vectors = file.ExtractVectors(boot.Processor, boot.FirmwareInformationAddress);
+                    SRecord vectors = file.ExtractVectors(boot.Processor, boot.FirmwareInformationAddress);
                     if (vectors == null)
                     {
                         flashWorker.ReportProgress(10, "Firmware file has no vector table.");
@@ -255,7 +253,7 @@ namespace WFlash
                         {
                             // Each range is cut into records no larger than the device's transfer
                             // buffer, so one Write call never exceeds TransferSize.
-                            blocks.AddRange(file.ExtractRecords(range.StartAddress, range.EndAddress, (int)boot.TransferSize));
+                            blocks.AddRange(file.ExtractRecords(range.StartAddress, range.EndAddress, boot.TransferSize));
                         }
                     }
 

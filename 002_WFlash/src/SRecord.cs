@@ -122,17 +122,17 @@ namespace WFlash
 		{
 			if ((address & 0x1ff) == 0)
 				return new SRecord[] { this };
-			uint smallenoughaddress = (address & 0xFFFFFE00) + 0x200;
-			if (smallenoughaddress >= NextAddress)
+			uint boundaryAddress = (address & 0xFFFFFE00) + 0x200;
+			if (boundaryAddress >= NextAddress)
 				return new SRecord[] { this };
 			else
 			{
-				byte[] tdata = new byte[smallenoughaddress - address];
+				byte[] tdata = new byte[boundaryAddress - address];
 				Array.Copy(data, tdata, tdata.Length);
 				SRecord srecord1 = new SRecord(address, tdata);
-				tdata = new byte[NextAddress - smallenoughaddress];
-				Array.Copy(data, (long)smallenoughaddress - (long)address, tdata, 0, tdata.Length);
-				SRecord srecord2 = new SRecord(smallenoughaddress, tdata);
+				tdata = new byte[NextAddress - boundaryAddress];
+				Array.Copy(data, (long)boundaryAddress - (long)address, tdata, 0, tdata.Length);
+				SRecord srecord2 = new SRecord(boundaryAddress, tdata);
 				return new SRecord[] { srecord1, srecord2 };
 			}
 		}
