@@ -876,7 +876,7 @@ namespace Melvilor.Station.Driver
                 // gives the type. 0x20 means data lost, with a UInt16 count at offset + 1. 0x10 is
                 // a regulator record. Anything else is a Vector, whose first byte is its sequence
                 // number; sequences stay within 1 to 15, so their high nibble is 0.
-                for (int offset = 0; offset < data.Length; offset += 25)
+                for (int offset = 0; offset < data.Length; offset += StreamMessage.ByteSize)
                 {
                     StreamMessage msg = null;
                     switch (data[offset] & 0xF0)

@@ -344,7 +344,7 @@ namespace Melvilor.Station.Driver
                 }
                 // Every stream message is exactly StreamMessage.ByteSize (18) bytes, so the buffer
                 // is walked in 18-byte strides. A buffer of 180 bytes holds ten messages.
-                for (int i = 0; i < buffer.Length; i += 18)
+                for (int i = 0; i < buffer.Length; i += StreamMessage.ByteSize)
                 {
                     StreamMessage message = null;
 

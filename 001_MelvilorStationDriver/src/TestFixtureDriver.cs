@@ -365,7 +365,7 @@ namespace Melvilor.Station.Driver
 
 				// The stream is a run of fixed 18-byte records (StreamMessage.ByteSize). Each
 				// record is dispatched on its first byte.
-				for (int i = 0; i < read.Length; i += 18)
+				for (int i = 0; i < read.Length; i += StreamMessage.ByteSize)
 				{
 					StreamMessage message = null;
 
