@@ -259,7 +259,7 @@ namespace Melvilor.Station.Driver
                     // throws from BitConverter instead.
                     Debug.Assert(bufferData.Length >= ByteSize + offset);
                     // Every channel message always carries four plates, whatever rates are active.
-                    voltage = new float[4];
+                    voltage = new float[MaximumPlates];
 
                     // Pull out the Sequence number(4 bits).
                     this.sequence = (byte)(bufferData[offset] & 0x0f);
@@ -271,7 +271,7 @@ namespace Melvilor.Station.Driver
                     this.syncID = bufferData[offset++];
 
                     // Extract each plates signal level.
-                    for (int i = 0; i < 4; i++)
+                    for (int i = 0; i < MaximumPlates; i++)
                     {
                         voltage[i] = BitConverter.ToSingle(bufferData, offset);
                         offset += 4;
@@ -894,7 +894,7 @@ namespace Melvilor.Station.Driver
             // block, with four blocks.
             if (this.streamBlocks == null)
             {
-                this.streamBlocks = new WinUsbDevice.AsyncReadWinUsbPipe.Block[MaximumPlates];
+                this.streamBlocks = new WinUsbDevice.AsyncReadWinUsbPipe.Block[4];
 
                 for (int i = 0; i < this.streamBlocks.Length; i++)
                     this.streamBlocks[i] = new WinUsbDevice.AsyncReadWinUsbPipe.Block(blockSize * StreamMessage.ByteSize);
